@@ -5,10 +5,16 @@ using Xunit;
 
 namespace VortexMFT.Tests
 {
+    [CollectionDefinition("image")]
+    public class ImageCollection : ICollectionFixture<NtfsImage>
+    {
+    }
+
     /// <summary>
     /// Each artifact read from the image through MFTRawReader and ExtractionManager.ParseDriveData.
     /// </summary>
-    public class PipelineTests : IClassFixture<NtfsImage>
+    [Collection("image")]
+    public class PipelineTests
     {
         private readonly NtfsImage _image;
         private readonly ExtractedDriveData _data;
@@ -35,6 +41,11 @@ namespace VortexMFT.Tests
             var names = _data.I30Entries.Where(e => e.ParentEntryNumber == _image.Entries[@"Users\bob"] && !e.IsSlackEntry)
                 .Select(e => e.FileName).OrderBy(n => n).ToArray();
             Assert.Equal(new[] { "a.txt", "open.txt" }, names);
+
+            var system32 = _data.I30Entries.Single(e => e.FileName == "System32" && !e.IsSlackEntry);
+            Assert.True(system32.IsDirectory);
+            Assert.Equal(@"X:\Windows\System32", system32.FullPath);
+            Assert.False(_data.I30Entries.First(e => e.FileName == "a.txt").IsDirectory);
         }
 
         [Fact]
@@ -57,6 +68,7 @@ namespace VortexMFT.Tests
             Assert.Equal(NtfsImage.Mac, id.ExtractedMacAddress);
             Assert.Equal(NtfsImage.ObjIdTime, id.ExtractedTimestamp);
             Assert.Equal(@"X:\Users\bob\a.txt", id.FullPath);
+            Assert.Equal(@"X:\rootfile.txt", _data.ObjIdEntries.Single(e => e.TargetEntryNumber == _image.Entries["rootfile.txt"]).FullPath);
         }
 
         [Fact]

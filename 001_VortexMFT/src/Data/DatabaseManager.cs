@@ -124,7 +124,7 @@ namespace VortexMFT.Data
             _sqliteHandler.RebuildFtsAndCreateTriggers(_parseOnlyMFT, reduceDuplicates);
 
             OnProgress?.Invoke("ScanningAnomalies");
-            _sqliteHandler.GenerateAllAnomalies();
+            _sqliteHandler.GenerateAllAnomalies(_parseOnlyMFT);
         }
         
         public int GetTotalAnomalies()

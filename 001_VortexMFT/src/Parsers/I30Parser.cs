@@ -102,7 +102,7 @@ namespace VortexMFT.Parsers
                     var parent = mftLookup[parentEntryNumber];
                     if (!string.IsNullOrEmpty(parent.ParentPath) && !string.IsNullOrEmpty(parent.FileName))
                     {
-                        parentPath = parent.ParentPath + "\\" + parent.FileName;
+                        parentPath = parent.ParentPath.TrimEnd('\\') + "\\" + parent.FileName;
                     }
                     else if (!string.IsNullOrEmpty(parent.FileName))
                     {
@@ -278,8 +278,8 @@ namespace VortexMFT.Parsers
                 entry.AllocatedSize = BitConverter.ToInt64(data, bodyOffset + 40);
                 entry.FileSize = BitConverter.ToInt64(data, bodyOffset + 48);
                 entry.FileAttributes = BitConverter.ToUInt32(data, bodyOffset + 56);
-                // Attribute bit 0x10 is the directory flag.
-                entry.IsDirectory = (entry.FileAttributes & 0x10) != 0;
+                // In a $FILE_NAME the directory flag is bit 0x10000000 (the index-view flag).
+                entry.IsDirectory = (entry.FileAttributes & 0x10000000) != 0;
 
                 // The length counts UTF-16 characters, so 8 characters take 16 bytes.
                 byte fileNameLen = data[bodyOffset + 64];

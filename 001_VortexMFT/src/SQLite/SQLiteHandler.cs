@@ -21,9 +21,9 @@ namespace VortexMFT.SQLite
         /// <summary>
         /// Rebuilds the Anomalies table from scratch in one transaction. Any failing rule rolls
         /// back the delete too, so the previous results stay in place and the exception reaches the
-        /// caller.
+        /// caller. A parse-only-MFT database has only the MFT rules' tables, so only those run.
         /// </summary>
-        public void GenerateAllAnomalies()
+        public void GenerateAllAnomalies(bool parseOnlyMFT = false)
         {
             if (connection == null) return;
             
@@ -32,8 +32,11 @@ namespace VortexMFT.SQLite
             {
                 connection.Execute("DELETE FROM Anomalies");
                 GenerateMftAnomalies();
-                GenerateGeneralAnomalies();
-                GenerateUsnAnomalies();
+                if (!parseOnlyMFT)
+                {
+                    GenerateGeneralAnomalies();
+                    GenerateUsnAnomalies();
+                }
                 connection.Commit();
             }
             catch (Exception ex)
@@ -259,8 +262,8 @@ namespace VortexMFT.SQLite
                       AND EntryNumber > 27", "MFT Record Wipe");
 
             // The MATCH uses quoted phrases, so the path tokens "Windows System32" or "Windows
-            // SysWOW64" must appear in sequence. EntryNumber is compared with the MFT rowid, so
-            // this rule depends on rowid and EntryNumber staying equal.
+            // SysWOW64" must appear in sequence. MftFts is keyed by the MFT rowid, so the MFT
+            // row's own rowid is what is compared, not its EntryNumber.
             TryRunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
@@ -276,7 +279,7 @@ namespace VortexMFT.SQLite
                     WHERE IsDeleted = 0
                       AND ZoneIdContents LIKE '%Zone%'
                       AND Extension COLLATE NOCASE IN ('exe', 'dll')
-                      AND EntryNumber IN (SELECT rowid FROM MftFts WHERE FullPath MATCH '""\Windows\System32"" OR ""\Windows\SysWOW64""')", "SysFiles Zone");
+                      AND rowid IN (SELECT rowid FROM MftFts WHERE FullPath MATCH '""\Windows\System32"" OR ""\Windows\SysWOW64""')", "SysFiles Zone");
 
             // 31536000 seconds is 365 days. The file was created more than a year after its last
             // modification time, which is the pattern a copied-in old binary leaves.
@@ -293,7 +296,7 @@ namespace VortexMFT.SQLite
                         'Mid', 2
                     FROM MFT
                     WHERE IsDeleted = 0
-                      AND EntryNumber IN (SELECT rowid FROM MftFts WHERE FullPath MATCH '""\Windows\System32"" OR ""\Windows\SysWOW64""')
+                      AND rowid IN (SELECT rowid FROM MftFts WHERE FullPath MATCH '""\Windows\System32"" OR ""\Windows\SysWOW64""')
                       AND Extension COLLATE NOCASE IN ('exe', 'dll')
                       AND Created0x10_Epoch IS NOT NULL 
                       AND LastModified0x10_Epoch IS NOT NULL
@@ -314,7 +317,7 @@ namespace VortexMFT.SQLite
                         'Mid', 2
                     FROM MFT
                     WHERE IsDeleted = 0
-                      AND EntryNumber IN (SELECT rowid FROM MftFts WHERE FullPath MATCH '""\Windows\System32"" OR ""\Windows\SysWOW64""')
+                      AND rowid IN (SELECT rowid FROM MftFts WHERE FullPath MATCH '""\Windows\System32"" OR ""\Windows\SysWOW64""')
                       AND EntryNumber > 100000
                       AND SequenceNumber >= 110", "SysFiles Slot");
         }
@@ -2553,10 +2556,9 @@ namespace VortexMFT.SQLite
                 ExecuteWithLog("CREATE INDEX IF NOT EXISTS idx_mft_cr0x30 ON MFT(Created0x30_Epoch)");
                 ExecuteWithLog("CREATE INDEX IF NOT EXISTS idx_mft_lm0x10 ON MFT(LastModified0x10_Epoch)");
                 
-                ExecuteWithLog("CREATE INDEX IF NOT EXISTS idx_usn_ext ON USN(Ext)");
-                
                 if (!parseOnlyMFT)
                 {
+                    ExecuteWithLog("CREATE INDEX IF NOT EXISTS idx_usn_ext ON USN(Ext)");
                     ExecuteWithLog("CREATE INDEX IF NOT EXISTS idx_usn_updatets ON USN(UpdateTimestamp_Epoch)");
                     ExecuteWithLog("CREATE INDEX IF NOT EXISTS idx_usn_frn_usn ON USN(FileReferenceNumber, UpdateSequenceNumber)");
                     ExecuteWithLog("CREATE INDEX IF NOT EXISTS idx_usn_rowid ON USN(UpdateSequenceNumber)");

@@ -20,8 +20,9 @@ namespace VortexMFT.Services
             Dictionary<long, string> entryMap = new Dictionary<long, string>();
             foreach (var entry in data.MftEntries)
             {
-                // An empty ParentPath gives the bare file name, with no leading backslash.
-                string fullPath = string.IsNullOrEmpty(entry.ParentPath) ? entry.FileName : entry.ParentPath + "\\" + entry.FileName;
+                // An empty ParentPath gives the bare file name, with no leading backslash. The root's
+                // "X:\" loses its trailing backslash, so the join never doubles it.
+                string fullPath = string.IsNullOrEmpty(entry.ParentPath) ? entry.FileName : entry.ParentPath.TrimEnd('\\') + "\\" + entry.FileName;
                 // Indexer assignment means a duplicate entry number keeps the last path seen
                 // instead of throwing.
                 entryMap[entry.EntryNumber] = fullPath;

@@ -1,0 +1,65 @@
+using System;
+using System.IO;
+using System.Linq;
+using VortexMFT.Data;
+using VortexMFT.Services;
+using VortexMFT.SQLite;
+using Xunit;
+
+namespace VortexMFT.Tests
+{
+    /// <summary>
+    /// The steps Start() runs after detection, on the image, through DatabaseManager.
+    /// </summary>
+    [Collection("image")]
+    public class DatabaseManagerTests
+    {
+        private readonly NtfsImage _image;
+
+        public DatabaseManagerTests(NtfsImage image)
+        {
+            _image = image;
+        }
+
+        private SQLiteHandler Run(bool parseOnlyMFT)
+        {
+            var drive = _image.ReadDrive();
+            using (var manager = new DatabaseManager())
+            {
+                manager.PrepareEnvironment();
+                manager.Initialize(parseOnlyMFT);
+                var data = new Core.ExtractionManager().ParseDriveData(drive, true, parseOnlyMFT);
+                new EnrichmentService().ApplyPathMappings(data);
+                manager.StoreData(drive.DriveLetter, data);
+                manager.FinalizeDatabaseProcessing(true);
+                Assert.True(manager.GetTotalAnomalies() > 0);
+            }
+            var handler = new SQLiteHandler(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MFTPlusDB.db"));
+            handler.Initialize(false);
+            return handler;
+        }
+
+        [Fact]
+        public void FullRunStoresEveryTableAndReportsADownloadedBinaryInSystem32()
+        {
+            using var handler = Run(parseOnlyMFT: false);
+            Assert.True(handler.GetMftCount() > 0);
+            Assert.Equal(2, handler.GetUsnCount());
+            Assert.Equal(1, handler.GetLogfileCount());
+            Assert.True(handler.GetI30Count() > 0);
+            Assert.Equal(2, handler.GetObjectIdCount());
+            var drop = handler.GetAnomalyEntries(0, 1000).Single(a => a.Description == "Downloaded binary in System32");
+            Assert.Equal(@"X:\Windows\System32\evil.exe", drop.FullPath);
+        }
+
+        [Fact]
+        public void ParseOnlyMftRunEndsWithTheMftRulesAnomalies()
+        {
+            using var handler = Run(parseOnlyMFT: true);
+            Assert.Equal(0, handler.GetUsnCount());
+            var types = handler.GetAnomalyEntries(0, 1000).Select(a => a.Description).ToList();
+            Assert.Contains("Downloaded binary in System32", types);
+            Assert.Contains("Zeroed LSN on active file", types);
+        }
+    }
+}
