@@ -8,7 +8,6 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using VortexMFT;
-using VortexMFT.Enums;
 using VortexMFT.SQLite;
 using VortexMFT.Models;
 
@@ -401,8 +400,65 @@ namespace Vortex.UI.ViewModels
                 _mainFrame.RemoveBackEntry();
         }
 
-        public virtual void StartAllTraces()
+        private bool _useMultiThreading = true;
+        private bool _reduceDuplicates = true;
+        private bool _parseOnlyMFT;
+        private bool _isAnalysisRunning;
+        private string _progressStep;
+        private string _errorMessage;
+        private int _totalAnomalies;
+        private string _detectedDrives;
+
+        /// <summary>
+        /// The analysis options shown on the Welcome view, handed to the orchestrator.
+        /// </summary>
+        public bool UseMultiThreading { get => _useMultiThreading; set { _useMultiThreading = value; OnPropertyChanged(); } }
+        public bool ReduceDuplicates { get => _reduceDuplicates; set { _reduceDuplicates = value; OnPropertyChanged(); } }
+        public bool ParseOnlyMFT { get => _parseOnlyMFT; set { _parseOnlyMFT = value; OnPropertyChanged(); } }
+        public bool IsAnalysisRunning { get => _isAnalysisRunning; private set { _isAnalysisRunning = value; OnPropertyChanged(); } }
+        public string ProgressStep { get => _progressStep; private set { _progressStep = value; OnPropertyChanged(); } }
+        public string ErrorMessage { get => _errorMessage; private set { _errorMessage = value; OnPropertyChanged(); } }
+        public int TotalAnomalies { get => _totalAnomalies; private set { _totalAnomalies = value; OnPropertyChanged(); } }
+        public string DetectedDrives { get => _detectedDrives; private set { _detectedDrives = value; OnPropertyChanged(); } }
+
+        /// <summary>
+        /// Runs a whole analysis off the UI thread with the Welcome view's options, shows each
+        /// progress step and any failure (administrator rights, OS version, storage space), then
+        /// reopens the database and shows the anomaly total and the detected drives.
+        /// </summary>
+        public virtual async void StartAllTraces()
         {
+            if (IsAnalysisRunning) return;
+            IsAnalysisRunning = true;
+            ErrorMessage = null;
+
+            var orchestrator = new MFTPlusOrchestrator
+            {
+                UseMultiThreading = UseMultiThreading,
+                ReduceDuplicates = ReduceDuplicates,
+                ParseOnlyMFT = ParseOnlyMFT
+            };
+            orchestrator.ProgressChanged += (s, step) => ProgressStep = step.Replace("|", " ");
+            try
+            {
+                // The run deletes and rewrites the database file, so this window's handler lets
+                // go of it first.
+                _sqliteHandler?.Dispose();
+                _sqliteHandler = null;
+                await Task.Run(orchestrator.Start);
+                ProgressStep = "Done";
+            }
+            catch (Exception ex)
+            {
+                ErrorMessage = ex.Message;
+            }
+            finally
+            {
+                TotalAnomalies = orchestrator.TotalAnomalies;
+                DetectedDrives = string.Join(", ", orchestrator.GetDetectedDrives()?.Select(d => d.DriveLetter) ?? Enumerable.Empty<string>());
+                IsAnalysisRunning = false;
+            }
+            RefreshData();
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Threading.Tasks;
 using VortexMFT;
-using VortexMFT.Enums;
 using VortexMFT.SQLite;
 using VortexMFT.Util;
 
