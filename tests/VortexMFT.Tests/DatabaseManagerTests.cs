@@ -23,14 +23,13 @@ namespace VortexMFT.Tests
 
         private SQLiteHandler Run(bool parseOnlyMFT)
         {
-            var drive = _image.ReadDrive();
             using (var manager = new DatabaseManager())
             {
                 manager.PrepareEnvironment();
                 manager.Initialize(parseOnlyMFT);
-                var data = new Core.ExtractionManager().ParseDriveData(drive, true, parseOnlyMFT);
+                var data = _image.Parse(parseOnlyMFT: parseOnlyMFT);
                 new EnrichmentService().ApplyPathMappings(data);
-                manager.StoreData(drive.DriveLetter, data);
+                manager.StoreData(NtfsImage.Drive, data);
                 manager.FinalizeDatabaseProcessing(true);
                 Assert.True(manager.GetTotalAnomalies() > 0);
             }

@@ -68,8 +68,9 @@ namespace VortexMFT.Tests
 
         private string[] MftNames(params ColumnFilter[] filters)
         {
-            Assert.Equal(_h.GetFilteredMftEntries(0, 100, filters).Count, _h.GetFilteredMftCount(filters));
-            return _h.GetFilteredMftEntries(0, 100, filters).Select(e => e.FileName).OrderBy(n => n).ToArray();
+            var rows = _h.GetFilteredMftEntries(0, 100, filters);
+            Assert.Equal(rows.Count, _h.GetFilteredMftCount(filters));
+            return rows.Select(e => e.FileName).OrderBy(n => n).ToArray();
         }
 
         [Fact]
