@@ -51,10 +51,8 @@ namespace VortexMFT.Tests
         [Fact]
         public void SecureResolvesTrustTiersAndNullDacls()
         {
-            // An entry at SDS offset 0 is left unresolved by design.
-            var resolvable = _data.SdhEntries.Where(e => e.SdsOffset > 0).ToList();
-            Assert.NotEmpty(resolvable);
-            Assert.All(resolvable, e => Assert.False(string.IsNullOrEmpty(e.TrustTier)));
+            Assert.Contains(_data.SdhEntries, e => e.SdsOffset == 0);
+            Assert.All(_data.SdhEntries, e => Assert.False(string.IsNullOrEmpty(e.TrustTier)));
             Assert.True(_data.MftEntries.Single(e => e.FileName == "open.txt").HasNullDacl);
             Assert.False(_data.MftEntries.Single(e => e.FileName == "a.txt").HasNullDacl);
         }

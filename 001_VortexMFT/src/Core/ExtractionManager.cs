@@ -183,9 +183,9 @@ namespace VortexMFT.Core
                 int resolvedCount = 0;
                 foreach (var entry in data.SdhEntries)
                 {
-                    // Offsets of zero or past the end of the SDS data are skipped, and their
-                    // entries get no TrustTier.
-                    if (entry.SdsOffset > 0 && entry.SdsOffset < (ulong)data.SdsData.Length)
+                    // Offsets past the end of the SDS data are skipped, and their entries get no
+                    // TrustTier.
+                    if (entry.SdsOffset < (ulong)data.SdsData.Length)
                     {
                         var (hasNullDacl, profileName) = _sdhParser.ResolveSdsProfile(data.SdsData, entry.SdsOffset);
                         entry.TrustTier = profileName;
