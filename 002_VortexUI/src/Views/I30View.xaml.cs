@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using Vortex.UI.ViewModels;
 using VortexMFT.Models;
 
 namespace Vortex.UI.Views
@@ -9,9 +8,7 @@ namespace Vortex.UI.Views
         public I30View()
         {
             InitializeComponent();
-            I30EntriesDataGrid.FiltersChanged += (s, e) => (DataContext as FilteredDataGridViewModel<I30Entry>)?.ApplyFilters(e);
-            I30EntriesDataGrid.SortingChanged += (s, e) => (DataContext as FilteredDataGridViewModel<I30Entry>)?.ApplySort(e.ColumnName, e.Ascending);
-            Loaded += (s, e) => I30EntriesDataGrid.RestoreFilterUi();
+            DataGridPage.Connect<I30Entry>(this, I30EntriesDataGrid);
         }
     }
 }

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using Vortex.UI.ViewModels;
 using VortexMFT.Models;
 
 namespace Vortex.UI.Views
@@ -9,9 +8,7 @@ namespace Vortex.UI.Views
         public LogfileView()
         {
             InitializeComponent();
-            LogfileEntriesDataGrid.FiltersChanged += (s, e) => (DataContext as FilteredDataGridViewModel<LogfileEntry>)?.ApplyFilters(e);
-            LogfileEntriesDataGrid.SortingChanged += (s, e) => (DataContext as FilteredDataGridViewModel<LogfileEntry>)?.ApplySort(e.ColumnName, e.Ascending);
-            Loaded += (s, e) => LogfileEntriesDataGrid.RestoreFilterUi();
+            DataGridPage.Connect<LogfileEntry>(this, LogfileEntriesDataGrid);
         }
     }
 }

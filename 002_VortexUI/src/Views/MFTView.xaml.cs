@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Windows.Controls;
 using System.Windows.Navigation;
-using Vortex.UI.ViewModels;
 using VortexMFT.Models;
 
 namespace Vortex.UI.Views
@@ -11,9 +10,7 @@ namespace Vortex.UI.Views
         public MFTView()
         {
             InitializeComponent();
-            MftEntriesDataGrid.FiltersChanged += (s, e) => (DataContext as FilteredDataGridViewModel<MFTEntry>)?.ApplyFilters(e);
-            MftEntriesDataGrid.SortingChanged += (s, e) => (DataContext as FilteredDataGridViewModel<MFTEntry>)?.ApplySort(e.ColumnName, e.Ascending);
-            Loaded += (s, e) => MftEntriesDataGrid.RestoreFilterUi();
+            DataGridPage.Connect<MFTEntry>(this, MftEntriesDataGrid);
         }
 
         /// <summary>

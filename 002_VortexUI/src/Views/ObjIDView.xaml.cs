@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using Vortex.UI.ViewModels;
 using VortexMFT.Models;
 
 namespace Vortex.UI.Views
@@ -9,9 +8,7 @@ namespace Vortex.UI.Views
         public ObjIDView()
         {
             InitializeComponent();
-            ObjIdEntriesDataGrid.FiltersChanged += (s, e) => (DataContext as FilteredDataGridViewModel<ObjectIdEntry>)?.ApplyFilters(e);
-            ObjIdEntriesDataGrid.SortingChanged += (s, e) => (DataContext as FilteredDataGridViewModel<ObjectIdEntry>)?.ApplySort(e.ColumnName, e.Ascending);
-            Loaded += (s, e) => ObjIdEntriesDataGrid.RestoreFilterUi();
+            DataGridPage.Connect<ObjectIdEntry>(this, ObjIdEntriesDataGrid);
         }
     }
 }

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using Vortex.UI.ViewModels;
 using VortexMFT.Models;
 
 namespace Vortex.UI.Views
@@ -9,9 +8,7 @@ namespace Vortex.UI.Views
         public USNView()
         {
             InitializeComponent();
-            UsnEntriesDataGrid.FiltersChanged += (s, e) => (DataContext as FilteredDataGridViewModel<USNEntry>)?.ApplyFilters(e);
-            UsnEntriesDataGrid.SortingChanged += (s, e) => (DataContext as FilteredDataGridViewModel<USNEntry>)?.ApplySort(e.ColumnName, e.Ascending);
-            Loaded += (s, e) => UsnEntriesDataGrid.RestoreFilterUi();
+            DataGridPage.Connect<USNEntry>(this, UsnEntriesDataGrid);
         }
     }
 }
