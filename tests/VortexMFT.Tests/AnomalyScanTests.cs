@@ -72,15 +72,18 @@ namespace VortexMFT.Tests
             db.Handler.InsertMFTEntries(Enumerable.Range(50, 5).Select(n => Mft(n, $"f{n}.txt", T)).ToList());
             db.Handler.InsertObjectIdEntries(Enumerable.Range(50, 5).Select(n => new ObjectIdEntry
             {
-                ObjectId = "id" + n, TargetEntryNumber = n, DriveLetter = "X:", IsV1Uuid = true,
+                ObjectId = "id" + n, TargetEntryNumber = n, TargetFileReferenceNumber = n, DriveLetter = "X:", IsV1Uuid = true,
                 ExtractedMacAddress = n == 54 ? "AA:AA:AA:AA:AA:AA" : "00:11:22:33:44:55",
                 ExtractedTimestamp = n >= 53 ? T.AddDays(30) : T
             }).ToList());
+            // Deleted in the journal: one file under the drive's own MAC, one under a foreign MAC.
+            db.Handler.InsertUSNEntries(new[] { 50, 54 }.Select(n => Usn(n, n, $"f{n}.txt", @"X:\Users\bob", e => e.IsFileDelete = true)).ToList());
             var found = Scan(db);
             Assert.Contains(("Lateral Movement", "f54.txt"), found);
             Assert.Contains(("ObjectId Timestomping", "f54.txt"), found);
-            // A distant time under the drive's own MAC is not reported.
-            Assert.Equal(2, found.Count(a => a.Type != "MFT Wiping"));
+            Assert.Contains(("Ghost Dropper", "f54.txt"), found);
+            // A distant time or a delete under the drive's own MAC is not reported.
+            Assert.Equal(3, found.Count(a => a.Type != "MFT Wiping"));
         }
 
         [Fact]

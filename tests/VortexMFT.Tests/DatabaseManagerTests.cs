@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using VortexMFT.Core;
 using VortexMFT.Data;
+using VortexMFT.Models;
 using VortexMFT.Services;
 using VortexMFT.SQLite;
 using Xunit;
@@ -43,12 +46,28 @@ namespace VortexMFT.Tests
         {
             using var handler = Run(parseOnlyMFT: false);
             Assert.True(handler.GetMftCount() > 0);
-            Assert.Equal(2, handler.GetUsnCount());
+            Assert.Equal(3, handler.GetUsnCount());
             Assert.Equal(1, handler.GetLogfileCount());
             Assert.True(handler.GetI30Count() > 0);
             Assert.Equal(2, handler.GetObjectIdCount());
             var drop = handler.GetAnomalyEntries(0, 1000).Single(a => a.Description == "Downloaded binary in System32");
             Assert.Equal(@"X:\Windows\System32\evil.exe", drop.FullPath);
+        }
+
+        [Fact]
+        public void ABatchThatFailsToWriteStopsTheRunBeforeTheIndexes()
+        {
+            var steps = new List<string>();
+            using var manager = new DatabaseManager { OnProgress = steps.Add };
+            manager.PrepareEnvironment();
+            manager.Initialize();
+            using (var other = new global::SQLite.SQLiteConnection(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MFTPlusDB.db")))
+            {
+                other.Execute("DROP TABLE SDHIndex");
+            }
+            manager.StoreData(NtfsImage.Drive, new ExtractedDriveData { SdhEntries = new List<SDHEntry> { new SDHEntry { SecurityId = 256, DriveLetter = "X:" } } });
+            Assert.Throws<InvalidOperationException>(() => manager.FinalizeDatabaseProcessing());
+            Assert.Equal(new[] { "WritingLocalDatabase" }, steps);
         }
 
         [Fact]

@@ -41,6 +41,9 @@ namespace VortexMFT.Tests
             var names = _data.I30Entries.Where(e => e.ParentEntryNumber == _image.Entries[@"Users\bob"] && !e.IsSlackEntry)
                 .Select(e => e.FileName).OrderBy(n => n).ToArray();
             Assert.Equal(new[] { "a.txt", "open.txt" }, names);
+            // Past the used size of carol's index root, wiped.txt is carved from the slack.
+            var carol = _data.I30Entries.Where(e => e.ParentEntryNumber == _image.Entries[@"Users\carol"]).Select(e => (e.FileName, e.IsSlackEntry));
+            Assert.Equal(new[] { ("kept.txt", false), ("wiped.txt", true) }, carol);
 
             var system32 = _data.I30Entries.Single(e => e.FileName == "System32" && !e.IsSlackEntry);
             Assert.True(system32.IsDirectory);
@@ -79,12 +82,16 @@ namespace VortexMFT.Tests
             var deleted = _data.UsnEntries.Single(e => e.Name == "gone.txt");
             Assert.True(deleted.IsFileDelete);
             Assert.Equal(@"X:\Users\bob\gone.txt", deleted.FullPath);
+            var extended = _data.UsnEntries.Single(e => e.Name == "rootfile.txt");
+            Assert.Equal("DataExtend|Close", extended.UpdateReasons);
+            Assert.Equal(@"X:\rootfile.txt", extended.FullPath);
+            Assert.Equal(NtfsImage.UsnTime, extended.UpdateTimestamp);
 
             // The primary action is the USN table's generated column.
             using var db = new TempDatabase();
             db.Handler.InsertUSNEntries(_data.UsnEntries);
             var stored = db.Handler.GetUsnEntries(0, 10).OrderBy(e => e.UpdateSequenceNumber).Select(e => e.PrimaryAction);
-            Assert.Equal(new[] { "FileCreate", "FileDelete" }, stored);
+            Assert.Equal(new[] { "FileCreate", "FileDelete", "DataExtend" }, stored);
         }
 
         [Fact]
@@ -95,6 +102,19 @@ namespace VortexMFT.Tests
             Assert.Equal("DeleteIndexEntryRoot", entry.UndoOperationName);
             Assert.Equal(@"X:\Users\bob", entry.TargetPath);
             Assert.Equal($"Added: a.txt ({_image.Entries[@"Users\bob\a.txt"]})", entry.ChildContext);
+        }
+
+        [Fact]
+        public void AttributeListsLeadToTheExtentsInOtherRecords()
+        {
+            // A descriptor past $SDS's first cluster, which the moved extent holds.
+            Assert.Contains(_data.SdhEntries, e => e.SdsOffset >= 4096 && e.TrustTier == "AdminOwned");
+            var drive = _image.ReadDrive();
+            _image.MoveIntoExtensionRecords(drive.RawMFTData);
+            var moved = new ExtractionManager().ParseDriveData(drive, false, false);
+            Assert.Equal(_data.ObjIdEntries.Select(e => e.ObjectId), moved.ObjIdEntries.Select(e => e.ObjectId));
+            Assert.Equal(_data.SdhEntries.Select(e => e.TrustTier), moved.SdhEntries.Select(e => e.TrustTier));
+            Assert.Equal(_data.UsnEntries.Select(e => e.FullPath), moved.UsnEntries.Select(e => e.FullPath));
         }
 
         [Fact]

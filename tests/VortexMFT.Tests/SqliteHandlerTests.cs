@@ -27,5 +27,26 @@ namespace VortexMFT.Tests
             Assert.Equal(new[] { "notes.txt", "notepad.exe" }, bigger.ConvertAll(e => e.FileName));
             Assert.Equal(@"X:\Temp\notes.txt", bigger[0].FullPath);
         }
+
+        [Fact]
+        public void SecurityAndLogRowsAreKeptPerDrive()
+        {
+            using var db = new TempDatabase();
+            var files = new List<MFTEntry> { TempDatabase.Mft(30, @"X:\", "x.txt"), TempDatabase.Mft(30, @"Y:\", "y1.txt"), TempDatabase.Mft(31, @"Y:\", "y2.txt") };
+            files[1].DriveLetter = files[2].DriveLetter = "Y:";
+            files.ForEach(f => f.SecurityId = 256);
+            db.Handler.InsertMFTEntries(files);
+            db.Handler.InsertSDHEntries(new List<SDHEntry>
+            {
+                new SDHEntry { SecurityId = 256, DriveLetter = "X:", TrustTier = "AdminOwned" },
+                new SDHEntry { SecurityId = 256, DriveLetter = "Y:", TrustTier = "UserOwned" },
+            });
+            using var read = new global::SQLite.SQLiteConnection(db.Path);
+            Assert.Equal(1, read.ExecuteScalar<int>("SELECT UsageCount FROM SDHIndex WHERE DriveLetter = ?", "X:"));
+            Assert.Equal(2, read.ExecuteScalar<int>("SELECT UsageCount FROM SDHIndex WHERE DriveLetter = ?", "Y:"));
+
+            db.Handler.InsertLogfileEntries(new List<LogfileEntry> { new LogfileEntry { LSN = 4096, DriveLetter = "X:" }, new LogfileEntry { LSN = 4096, DriveLetter = "Y:" } });
+            Assert.Equal(2, db.Handler.GetLogfileCount());
+        }
     }
 }

@@ -59,14 +59,15 @@ namespace VortexMFT.Data
             {
                 foreach (var action in _dbQueue.GetConsumingEnumerable())
                 {
-                    // A batch that throws is dropped without notice and the writer carries on with
-                    // the next one.
-                    try { action(); } catch { }
+                    // The first batch that throws is kept as the run's error, which
+                    // FinalizeDatabaseProcessing raises; the writer carries on with the next one.
+                    try { action(); } catch (Exception ex) { _writeError ??= ex; }
                 }
             });
         }
 
         private bool _parseOnlyMFT;
+        private Exception _writeError;
 
 
         /// <summary>
@@ -119,6 +120,9 @@ namespace VortexMFT.Data
             // written before FTS is rebuilt and anomalies are scanned.
             _dbQueue.CompleteAdding();
             _dbWriterTask?.Wait();
+            // Indexes and anomalies built on a table that lost a batch would be incomplete.
+            if (_writeError != null)
+                throw new InvalidOperationException("Writing to the database failed: " + _writeError.Message, _writeError);
 
             OnProgress?.Invoke("BuildingFTS");
             _sqliteHandler.RebuildFtsAndCreateTriggers(_parseOnlyMFT, reduceDuplicates);
@@ -134,6 +138,10 @@ namespace VortexMFT.Data
         
         public void Dispose()
         {
+            // A run that failed before FinalizeDatabaseProcessing still ends the writer, so no
+            // queued insert runs on the closed handler.
+            _dbQueue.CompleteAdding();
+            _dbWriterTask?.Wait();
             _sqliteHandler?.Dispose();
         }
     }

@@ -163,8 +163,8 @@ namespace VortexMFT.Parsers
                 if (contentStart + 16 > record.Length) return entries;
 
                 uint firstIndexEntryOffset = BitConverter.ToUInt32(record, contentStart);
-                uint indexEntryAllocatedSize = BitConverter.ToUInt32(record, contentStart + 4);
-                uint indexEntryUsedSize = BitConverter.ToUInt32(record, contentStart + 8);
+                uint indexEntryUsedSize = BitConverter.ToUInt32(record, contentStart + 4);
+                uint indexEntryAllocatedSize = BitConverter.ToUInt32(record, contentStart + 8);
 
                 // All three node fields are relative to the node header. For example, a first
                 // offset of 16 from a node at 0x98 puts the first entry at 0xA8.

@@ -77,9 +77,9 @@ namespace VortexMFT.Parsers
 
         /// <summary>
         /// Walks every whole 4096-byte page. Only pages that start with "RCRD" are read, and
-        /// records inside each page are taken up to the offset stored at byte 40 of the page
-        /// header. Records that continue onto the next page are not rebuilt, so they are cut off or
-        /// skipped.
+        /// records inside each page are taken up to the next-record offset stored at byte 0x18 of
+        /// the page header. Records that continue onto the next page are not rebuilt, so they are
+        /// cut off or skipped.
         /// </summary>
         private List<LogfileEntry> ParseLogRecords(byte[] data, string driveLetter, List<MFTEntry> mftEntries)
         {
@@ -113,8 +113,9 @@ namespace VortexMFT.Parsers
                     pageData = ApplyFixupDirect(pageData, PAGE_SIZE);
                     if (pageData == null) continue;
 
-                    // Page header size is typically 0x40 (64 bytes)
-                    ushort recordOffset = BitConverter.ToUInt16(pageData, 40);
+                    // Page header size is typically 0x40 (64 bytes). The next-record offset at
+                    // 0x18 ends the records written to this page; 0x28 holds the update sequence.
+                    ushort recordOffset = BitConverter.ToUInt16(pageData, 0x18);
 
                     // Records start after the 64-byte page header. Each record needs at least its
                     // 48-byte header inside the page.

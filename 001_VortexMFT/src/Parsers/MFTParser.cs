@@ -521,9 +521,10 @@ namespace VortexMFT.Parsers
                     // Check if we found a cached path for an intermediate parent
                     if (pathCache.TryGetValue(currentCompositeKey, out string intermediatePath))
                     {
-                        // A cached value is a full path that starts with "\". The leading slash is
-                        // removed so the final join does not double it.
-                        if (intermediatePath != "\\") // It's not the root
+                        // A cached value is a full path that starts with "\", or empty for an
+                        // ancestor that could not be resolved. The leading slash is removed so the
+                        // final join does not double it, and an empty value adds no segment.
+                        if (intermediatePath != "\\" && intermediatePath != string.Empty) // It's not the root
                         {
                             // Intermediate paths are already normalized without trailing slashes
                             pathSegments.Insert(0, intermediatePath.TrimStart('\\'));

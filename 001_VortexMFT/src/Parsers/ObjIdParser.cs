@@ -176,15 +176,16 @@ namespace VortexMFT.Parsers
                     uint attrType = BitConverter.ToUInt32(attrListData, offset);
                     ushort recLen = BitConverter.ToUInt16(attrListData, offset + 0x04);
                     byte nameLength = attrListData[offset + 0x06];
+                    byte nameOffset = attrListData[offset + 0x07];
                     if (recLen == 0 || offset + recLen > attrListData.Length) break;
 
                     if (attrType == ATTR_INDEX_ROOT || attrType == ATTR_INDEX_ALLOCATION)
                     {
-                        // In attribute list entries the name always starts at 0x18, unlike in
-                        // attribute headers, where the name offset is a field.
-                        if (nameLength > 0 && offset + 0x18 + (nameLength * 2) <= attrListData.Length)
+                        // In attribute list entries the name offset is the byte at 0x07; the
+                        // attribute id sits at 0x18.
+                        if (nameLength > 0 && offset + nameOffset + (nameLength * 2) <= attrListData.Length)
                         {
-                            string name = Encoding.Unicode.GetString(attrListData, offset + 0x18, nameLength * 2);
+                            string name = Encoding.Unicode.GetString(attrListData, offset + nameOffset, nameLength * 2);
                             if (name == "$O")
                             {
                                 long childRef = BitConverter.ToInt64(attrListData, offset + 0x10);

@@ -715,10 +715,10 @@ namespace VortexMFT.Parsers
 
         /// <summary>
         /// Returns the record number and sequence of the first attribute list entry with the given
-        /// type and name, or (0, 0) when none matches, the list is non-resident, or parsing fails.
-        /// Callers treat record number 0 as not found.
+        /// type and name, or of the one matchIndex matches after it, or (0, 0) when none matches,
+        /// the list is non-resident, or parsing fails. Callers treat record number 0 as not found.
         /// </summary>
-        private (ulong recordNumber, ushort sequence) ParseAttributeList(byte[] record, byte[] rawMftData, uint targetAttrType, string targetAttrName)
+        private (ulong recordNumber, ushort sequence) ParseAttributeList(byte[] record, byte[] rawMftData, uint targetAttrType, string targetAttrName, int matchIndex = 0)
         {
             try
             {
@@ -787,7 +787,7 @@ namespace VortexMFT.Parsers
                             attrListData, entryOffset + entryNameOffset, entryNameLength * 2);
                         bool nameMatches = attrName == targetAttrName;
 
-                        if (nameMatches)
+                        if (nameMatches && matchIndex-- == 0)
                             return (recordNum, entrySequence);
                     }
 
@@ -990,7 +990,18 @@ namespace VortexMFT.Parsers
                         byte[] extensionRecord = GetExtensionRecord(rawMftData, dataExtNum);
                         if (extensionRecord != null)
                         {
-                            return ExtractSdsFromRecord(extensionRecord, diskReader, bootSector);
+                            byte[] sdsData = ExtractSdsFromRecord(extensionRecord, diskReader, bootSector);
+                            // A $SDS split over several records has one list entry per extent, in
+                            // VCN order, and each later extent fills its own span of the stream.
+                            for (int extent = 1; sdsData != null; extent++)
+                            {
+                                var (nextExtNum, _) = ParseAttributeList(record, rawMftData, ATTR_DATA, "$SDS", extent);
+                                byte[] nextRecord = nextExtNum == 0 ? null : GetExtensionRecord(rawMftData, nextExtNum);
+                                if (nextRecord == null)
+                                    break;
+                                ExtractSdsFromRecord(nextRecord, diskReader, bootSector, sdsData);
+                            }
+                            return sdsData;
                         }
                     }
                 }
@@ -1004,7 +1015,7 @@ namespace VortexMFT.Parsers
             }
         }
         
-        private byte[] ExtractSdsFromRecord(byte[] record, RawDiskReader diskReader, NTFSBootSector bootSector)
+        private byte[] ExtractSdsFromRecord(byte[] record, RawDiskReader diskReader, NTFSBootSector bootSector, byte[] streamSoFar = null)
         {
             try
             {
@@ -1048,8 +1059,13 @@ namespace VortexMFT.Parsers
                                     // Get data runs and read from disk
                                     ushort dataRunsOffset = BitConverter.ToUInt16(record, offset + 0x20);
                                     long dataSize = BitConverter.ToInt64(record, offset + 0x30);
+                                    // A later extent of a split $SDS has no size of its own: it is
+                                    // read from its starting VCN to the end of streamSoFar.
+                                    long extentStart = BitConverter.ToInt64(record, offset + 0x10) * bootSector.BytesPerCluster;
+                                    if (streamSoFar != null)
+                                        dataSize = streamSoFar.Length - extentStart;
                                     
-                                    if (dataSize == 0)
+                                    if (dataSize <= 0)
                                         return null;
                                     
                                     long currentCluster = 0;
@@ -1060,7 +1076,10 @@ namespace VortexMFT.Parsers
                                     
                                     // Non-resident $SDS data is read from byte 0 up to the
                                     // attribute's 64-bit length.
-                                    return ReadDataFromRuns(diskReader, dataRuns, bootSector, 0, dataSize);
+                                    byte[] extentData = ReadDataFromRuns(diskReader, dataRuns, bootSector, 0, dataSize);
+                                    if (streamSoFar != null && extentData != null)
+                                        Array.Copy(extentData, 0, streamSoFar, extentStart, dataSize);
+                                    return streamSoFar ?? extentData;
                                 }
                             }
                         }

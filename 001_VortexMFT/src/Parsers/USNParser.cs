@@ -102,8 +102,8 @@ namespace VortexMFT.Parsers
                 long totalSize = 0;
                 long currentCluster = 0;
 
-                // currentCluster is shared with the extension-record parses below, so run offsets
-                // keep building on the last absolute cluster.
+                // Each extent's run list starts again from cluster 0, so currentCluster is reset
+                // before each extension record below is parsed.
                 var baseDataRuns = FindJStreamDataRuns(record, ref currentCluster, out totalSize);
                 allRuns.AddRange(baseDataRuns);
 
@@ -147,6 +147,7 @@ namespace VortexMFT.Parsers
                                             extRec = ApplyFixupDirect(extRec, recordSize);
                                             if (extRec != null)
                                             {
+                                                currentCluster = 0;
                                                 var extRuns = FindJStreamDataRuns(extRec, ref currentCluster, out long dummySize);
                                                 allRuns.AddRange(extRuns);
                                                 // Only the largest reported size is kept. Extension
@@ -347,8 +348,8 @@ namespace VortexMFT.Parsers
                             for (int i = offsetField; i < 8; i++) relClus |= (long)0xFF << (i * 8);
 
                         offset += offsetField;
-                        // Deltas accumulate across calls through the ref parameter, so the caller
-                        // must pass the same variable for one attribute's run list.
+                        // Deltas accumulate through the ref parameter, which the caller starts at
+                        // 0 for each extent's run list.
                         currentCluster += relClus;
                         runs.Add(new DataRun { StartCluster = currentCluster, ClusterCount = length });
                     }
@@ -428,8 +429,11 @@ namespace VortexMFT.Parsers
                     if (majorVersion == 2 || majorVersion == 3)
                     {
                         var entry = new USNEntry();
+                        // Version 3 holds 128-bit references whose low 64 bits are the NTFS
+                        // reference, so each later field sits 8 or 16 bytes further on.
+                        int wide = majorVersion == 3 ? 8 : 0;
                         long fileRef = BitConverter.ToInt64(data, offset + 8);
-                        long parentRef = BitConverter.ToInt64(data, offset + 16);
+                        long parentRef = BitConverter.ToInt64(data, offset + 16 + wide);
 
                         entry.FileReferenceNumber = fileRef;
                         entry.EntryNumber = fileRef & 0x0000FFFFFFFFFFFF;
@@ -437,15 +441,15 @@ namespace VortexMFT.Parsers
                         entry.ParentFileReferenceNumber = parentRef;
                         entry.ParentEntryNumber = parentRef & 0x0000FFFFFFFFFFFF;
                         entry.ParentSequenceNumber = (ushort)((parentRef >> 48) & 0xFFFF);
-                        entry.UpdateSequenceNumber = BitConverter.ToInt64(data, offset + 24);
-                        entry.UpdateTimestamp = FileTimeToDateTime(BitConverter.ToInt64(data, offset + 32));
+                        entry.UpdateSequenceNumber = BitConverter.ToInt64(data, offset + 24 + 2 * wide);
+                        entry.UpdateTimestamp = FileTimeToDateTime(BitConverter.ToInt64(data, offset + 32 + 2 * wide));
 
-                        uint updateReasons = BitConverter.ToUInt32(data, offset + 40);
+                        uint updateReasons = BitConverter.ToUInt32(data, offset + 40 + 2 * wide);
                         entry.ReasonHex = $"0x{updateReasons:X8}";
 
-                        entry.FileAttributes = BitConverter.ToUInt32(data, offset + 52);
-                        ushort fileNameLength = BitConverter.ToUInt16(data, offset + 56);
-                        ushort fileNameOffset = BitConverter.ToUInt16(data, offset + 58);
+                        entry.FileAttributes = BitConverter.ToUInt32(data, offset + 52 + 2 * wide);
+                        ushort fileNameLength = BitConverter.ToUInt16(data, offset + 56 + 2 * wide);
+                        ushort fileNameOffset = BitConverter.ToUInt16(data, offset + 58 + 2 * wide);
 
                         // The file name length is in bytes of UTF-16, not characters.
                         if (fileNameLength > 0 && offset + fileNameOffset + fileNameLength <= data.Length)

@@ -96,7 +96,8 @@ namespace VortexMFT.SQLite
                       )", "ObjectId Timestomping");
 
             // Ghost Dropper links object IDs to journal deletes through the file reference number
-            // alone, not the drive. The MAC is shown but is not compared with the baseline here.
+            // alone, since the USN table has no drive. Only a MAC other than the drive's baseline
+            // counts, as in Lateral Movement.
             TryRunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
@@ -110,7 +111,12 @@ namespace VortexMFT.SQLite
                         'High', 3
                     FROM ObjectIdIndex O
                     JOIN USN U ON O.TargetFileReferenceNumber = U.FileReferenceNumber
-                    WHERE O.IsV1Uuid = 1 AND U.IsFileDelete = 1", "Ghost Dropper");
+                    WHERE O.IsV1Uuid = 1 AND U.IsFileDelete = 1
+                      AND O.ExtractedMacAddress NOT IN (
+                          SELECT ExtractedMacAddress FROM ObjectIdIndex
+                          WHERE IsV1Uuid = 1 AND ExtractedMacAddress != '' AND DriveLetter = O.DriveLetter
+                          GROUP BY ExtractedMacAddress ORDER BY COUNT(*) DESC LIMIT 1
+                      )", "Ghost Dropper");
 
             // Hidden File means the directory index still lists a non-slack entry whose MFT record
             // is marked deleted. Names starting "~$" are skipped.
@@ -225,8 +231,8 @@ namespace VortexMFT.SQLite
                           ((Created0x30_Epoch - Created0x10_Epoch) > 2592000 AND Created0x10 LIKE '%.0000000')
                       )", "Extreme Timestomping");
 
-            // The cross join pairs each $UsnJrnl record with the record for entry 5 on any drive.
-            // A hit means the journal was created more than 30 days after the volume root.
+            // The cross join pairs each $UsnJrnl record with the record for entry 5 on its own
+            // drive. A hit means the journal was created more than 30 days after the volume root.
             TryRunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
@@ -240,7 +246,7 @@ namespace VortexMFT.SQLite
                         'Severe', 4
                     FROM MFT mft, MFT root
                     WHERE mft.FileName LIKE '%$UsnJrnl%'
-                      AND root.EntryNumber = 5
+                      AND root.EntryNumber = 5 AND root.DriveLetter = mft.DriveLetter
                       AND (mft.Created0x10_Epoch - root.Created0x10_Epoch) > 2592000", "Journal Erasure");
 
             // Entries 0 to 27 are excluded, so metadata records with a zero LSN are not reported.
@@ -1094,12 +1100,12 @@ namespace VortexMFT.SQLite
                 
                 connection.Commit();
                 
-                // After the SDH rows are committed, the MFT usage of each SecurityId is counted.
-                // IFNULL sets descriptors used by no file to 0 instead of NULL.
-                string sql1 = @"CREATE TEMP TABLE IF NOT EXISTS SecurityCounts AS SELECT SecurityId, COUNT(*) AS UsageCount, SUM(CASE WHEN HasNullDacl = 1 THEN 1 ELSE 0 END) AS NullDaclFiles FROM MFT WHERE SecurityId != 0 GROUP BY SecurityId";
+                // After the SDH rows are committed, the MFT usage of each SecurityId is counted on
+                // its own drive. IFNULL sets descriptors used by no file to 0 instead of NULL.
+                string sql1 = @"CREATE TEMP TABLE IF NOT EXISTS SecurityCounts AS SELECT SecurityId, DriveLetter, COUNT(*) AS UsageCount, SUM(CASE WHEN HasNullDacl = 1 THEN 1 ELSE 0 END) AS NullDaclFiles FROM MFT WHERE SecurityId != 0 GROUP BY SecurityId, DriveLetter";
                 connection.Execute(sql1);
 
-                string sql2 = @"UPDATE SDHIndex SET UsageCount = IFNULL((SELECT UsageCount FROM SecurityCounts WHERE SecurityCounts.SecurityId = SDHIndex.SecurityId), 0), NullDaclFiles = IFNULL((SELECT NullDaclFiles FROM SecurityCounts WHERE SecurityCounts.SecurityId = SDHIndex.SecurityId), 0)";
+                string sql2 = @"UPDATE SDHIndex SET UsageCount = IFNULL((SELECT UsageCount FROM SecurityCounts WHERE SecurityCounts.SecurityId = SDHIndex.SecurityId AND SecurityCounts.DriveLetter = SDHIndex.DriveLetter), 0), NullDaclFiles = IFNULL((SELECT NullDaclFiles FROM SecurityCounts WHERE SecurityCounts.SecurityId = SDHIndex.SecurityId AND SecurityCounts.DriveLetter = SDHIndex.DriveLetter), 0)";
                 connection.Execute(sql2);
                 
                 connection.Execute("DROP TABLE IF EXISTS SecurityCounts");
@@ -1135,10 +1141,9 @@ namespace VortexMFT.SQLite
                         raw.sqlite3_bind_text(stmt, 8, entry.DomainId ?? string.Empty);
                         raw.sqlite3_bind_int(stmt, 9, entry.IsV1Uuid ? 1 : 0);
                         raw.sqlite3_bind_text(stmt, 10, entry.ExtractedMacAddress ?? string.Empty);
-                        // This timestamp text uses the current culture's calendar and separators
-                        // through ToString, unlike BindDateTime. A missing value is stored as an
-                        // empty string rather than NULL.
-                        BindText(stmt, 11, entry.ExtractedTimestamp?.ToString("yyyy-MM-dd HH:mm:ss") ?? string.Empty);
+                        // The invariant culture keeps this text in BindDateTime's form. A missing
+                        // value is stored as an empty string rather than NULL.
+                        BindText(stmt, 11, entry.ExtractedTimestamp?.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty);
                         BindText(stmt, 12, entry.DriveLetter);
                         BindEpoch(stmt, 13, entry.ExtractedTimestamp);
 
@@ -2434,7 +2439,7 @@ namespace VortexMFT.SQLite
 
                 string qLog = @"
                     CREATE TABLE IF NOT EXISTS Logfile (
-                        LSN INTEGER PRIMARY KEY,
+                        LSN INTEGER,
                         ClientPreviousLSN INTEGER,
                         ClientUndoNextLSN INTEGER,
                         TransactionId INTEGER,
@@ -2452,7 +2457,8 @@ namespace VortexMFT.SQLite
                         FileName TEXT,
                         Extension TEXT,
                         ChildEntryNumber INTEGER,
-                        MFTLastRecordChange TEXT
+                        MFTLastRecordChange TEXT,
+                        PRIMARY KEY (LSN, DriveLetter)
                     )";
                 ExecuteWithLog(qLog);
 
@@ -2483,13 +2489,14 @@ namespace VortexMFT.SQLite
                 string qSdh = @"
                     CREATE TABLE IF NOT EXISTS SDHIndex (
                         Hash INTEGER,
-                        SecurityId INTEGER PRIMARY KEY,
+                        SecurityId INTEGER,
                         SdsOffset INTEGER,
                         SdsLength INTEGER,
                         DriveLetter TEXT,
                         TrustTier TEXT,
                         UsageCount INTEGER DEFAULT 0,
-                        NullDaclFiles INTEGER DEFAULT 0
+                        NullDaclFiles INTEGER DEFAULT 0,
+                        PRIMARY KEY (SecurityId, DriveLetter)
                     )";
                 ExecuteWithLog(qSdh);
 
