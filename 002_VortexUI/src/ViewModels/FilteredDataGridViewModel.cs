@@ -28,6 +28,8 @@ namespace Vortex.UI.ViewModels
         private int _pageSize = 250; // Default page size
         private bool _isQuerying;
         private CancellationTokenSource _filterCancellationTokenSource;
+        // Guards the delayed busy flag against the query's own finally block.
+        private readonly object _busyLock = new object();
 
         // --- Abstract methods to be implemented by your model-specific class ---
         protected abstract string BuildOrderByClause(string columnName, bool ascending);
@@ -235,11 +237,14 @@ namespace Vortex.UI.ViewModels
                 try
                 {
                     await Task.Delay(200, token);
-                    // isCompleted is set in the finally block below, so a query that finished
-                    // within the delay leaves IsQuerying untouched.
-                    if (token.IsCancellationRequested || isCompleted)
-                        return;
-                    this.IsQuerying = true;
+                    // isCompleted is set in the finally block below, under the same lock, so a
+                    // query that finished within the delay leaves IsQuerying untouched.
+                    lock (_busyLock)
+                    {
+                        if (token.IsCancellationRequested || isCompleted)
+                            return;
+                        this.IsQuerying = true;
+                    }
                 }
                 catch(TaskCanceledException)
                 {
@@ -302,11 +307,14 @@ namespace Vortex.UI.ViewModels
             }
             finally
             {
-                isCompleted = true;
-                // A cancelled query leaves IsQuerying alone, because the newer query that
-                // cancelled it now owns the flag.
-                if(!token.IsCancellationRequested)
-                    this.IsQuerying = false;
+                lock (_busyLock)
+                {
+                    isCompleted = true;
+                    // A cancelled query leaves IsQuerying alone, because the newer query that
+                    // cancelled it now owns the flag.
+                    if(!token.IsCancellationRequested)
+                        this.IsQuerying = false;
+                }
             }
         }
 
@@ -332,9 +340,12 @@ namespace Vortex.UI.ViewModels
                 try
                 {
                     await Task.Delay(200, token);
-                    if (token.IsCancellationRequested || isCompleted)
-                        return;
-                    this.IsQuerying = true;
+                    lock (_busyLock)
+                    {
+                        if (token.IsCancellationRequested || isCompleted)
+                            return;
+                        this.IsQuerying = true;
+                    }
                 }
                 catch(TaskCanceledException)
                 {
@@ -355,9 +366,12 @@ namespace Vortex.UI.ViewModels
             }
             finally
             {
-                isCompleted = true;
-                if(!token.IsCancellationRequested)
-                    this.IsQuerying = false;
+                lock (_busyLock)
+                {
+                    isCompleted = true;
+                    if(!token.IsCancellationRequested)
+                        this.IsQuerying = false;
+                }
             }
        }
 

@@ -56,9 +56,7 @@ namespace Vortex.UI.ViewModels
                         _sqliteHandler = handler;
                     });
 
-                    // This sets the field directly, so no PropertyChanged is raised for
-                    // IsDataLoaded here.
-                    _isDataLoaded = true;
+                    IsDataLoaded = true;
 
                     // Register MFT SQLite ViewModel
                     var mftViewModel = new SqliteDataViewModel<MFTEntry>("MFT",
@@ -85,8 +83,9 @@ namespace Vortex.UI.ViewModels
                     RegisterFrameworkViewModel(logfileViewModel);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ErrorMessage = ex.Message;
             }
             finally
             {
@@ -462,8 +461,8 @@ namespace Vortex.UI.ViewModels
         }
 
         /// <summary>
-        /// Unlike RefreshData, this keeps the handler, does not reopen the database and always ends
-        /// on Welcome.
+        /// Unlike RefreshData, this does not reopen the database: it lets the handler go, so the
+        /// next data view opens it again with fresh view models, and always ends on Welcome.
         /// </summary>
         public void RefreshCurrentView()
         {
@@ -477,6 +476,8 @@ namespace Vortex.UI.ViewModels
 
             // Reset data state
             IsDataLoaded = false;
+            _sqliteHandler?.Dispose();
+            _sqliteHandler = null;
 
             // Clear all framework view models
             ClearFrameworkViewModels();
