@@ -122,7 +122,7 @@ namespace VortexMFT.Parsers
                     if (attrType == 0xFFFFFFFF) break;
 
                     uint attrLen = BitConverter.ToUInt32(record, offset + 4);
-                    if (attrLen == 0 || attrLen > 1024 || offset + attrLen > 1024) break;
+                    if (attrLen == 0 || attrLen > MFT_RECORD_SIZE || offset + attrLen > MFT_RECORD_SIZE) break;
 
                     // $INDEX_ROOT (0x90)
                     if (attrType == ATTR_INDEX_ROOT)

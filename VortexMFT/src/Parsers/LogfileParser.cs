@@ -115,12 +115,12 @@ namespace VortexMFT.Parsers
 
                     // Page header size is typically 0x40 (64 bytes). The next-record offset at
                     // 0x18 ends the records written to this page; 0x28 holds the update sequence.
-                    ushort recordOffset = BitConverter.ToUInt16(pageData, 0x18);
+                    ushort nextRecordOffset = BitConverter.ToUInt16(pageData, 0x18);
 
                     // Records start after the 64-byte page header. Each record needs at least its
                     // 48-byte header inside the page.
                     int currentOffset = 64; // Skip Page Header
-                    while (currentOffset < recordOffset && currentOffset + 48 <= PAGE_SIZE)
+                    while (currentOffset < nextRecordOffset && currentOffset + 48 <= PAGE_SIZE)
                     {
                         // Read LSN of this record
                         long currentLsn = BitConverter.ToInt64(pageData, currentOffset);
@@ -442,22 +442,22 @@ namespace VortexMFT.Parsers
         {
             byte[] result = new byte[bytesToRead];
             
-            long vcn = 0; // Byte offset within the file where the current run starts
+            long fileOffset = 0; // Byte offset within the file where the current run starts
             long resultOffset = 0;
 
             foreach (var run in dataRuns)
             {
                 long runBytes = run.ClusterCount * boot.BytesPerCluster;
-                long runStartVcn = vcn; 
-                long runEndVcn = vcn + runBytes;
+                long runStart = fileOffset;
+                long runEnd = fileOffset + runBytes;
 
                 // If this run contains our requested offset/length
-                if (runEndVcn > startOffset && runStartVcn < (startOffset + bytesToRead))
+                if (runEnd > startOffset && runStart < (startOffset + bytesToRead))
                 {
                     // Only the part of the run that overlaps the requested range is read. The
                     // start inside the run and the length are cut to that range.
-                    long readOffsetInRun = Math.Max(runStartVcn, startOffset) - runStartVcn;
-                    long bytesToReadInRun = Math.Min(runEndVcn, startOffset + bytesToRead) - Math.Max(runStartVcn, startOffset);
+                    long readOffsetInRun = Math.Max(runStart, startOffset) - runStart;
+                    long bytesToReadInRun = Math.Min(runEnd, startOffset + bytesToRead) - Math.Max(runStart, startOffset);
 
                     if (run.StartCluster == -1)
                     {
@@ -476,9 +476,9 @@ namespace VortexMFT.Parsers
                     }
                 }
 
-                vcn = runEndVcn;
+                fileOffset = runEnd;
                 // Simple optimization: stop if we've covered our target
-                if (vcn >= startOffset + bytesToRead)
+                if (fileOffset >= startOffset + bytesToRead)
                     break;
             }
 

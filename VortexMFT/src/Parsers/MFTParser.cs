@@ -194,11 +194,11 @@ namespace VortexMFT.Parsers
                 if (nonResidentFlag != 0)
                     return;
 
-                ushort contentSize = BitConverter.ToUInt16(data, attrOffset + 0x14);
+                ushort valueOffset = BitConverter.ToUInt16(data, attrOffset + 0x14);
                 // Offset 0x14 holds where the resident value starts, measured from the attribute.
                 // The $SI value holds four FILETIMEs (created, modified, record change, accessed)
                 // and then flags at 0x20.
-                int contentOffset = attrOffset + contentSize;
+                int contentOffset = attrOffset + valueOffset;
 
                 if (contentOffset + 0x20 <= data.Length)
                 {
@@ -264,8 +264,8 @@ namespace VortexMFT.Parsers
                 if (nonResidentFlag != 0)
                     return;
 
-                ushort contentSize = BitConverter.ToUInt16(data, attrOffset + 0x14);
-                int contentOffset = attrOffset + contentSize;
+                ushort valueOffset = BitConverter.ToUInt16(data, attrOffset + 0x14);
+                int contentOffset = attrOffset + valueOffset;
 
                 if (contentOffset + 0x08 <= data.Length)
                 {
@@ -274,7 +274,7 @@ namespace VortexMFT.Parsers
                     entry.ParentEntryNumber = parentRef & 0xFFFFFFFFFFFF;
                     // The top 16 bits of the parent reference are its sequence number. BuildPath
                     // uses it with the number to pick the matching directory version.
-                    entry.ParentSequenceNumber = (long)((ulong)(parentRef >> 48) & 0xFFFF);
+                    entry.ParentSequenceNumber = (parentRef >> 48) & 0xFFFF;
                 }
 
                 if (contentOffset + 0x42 <= data.Length)

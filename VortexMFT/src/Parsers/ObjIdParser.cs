@@ -382,9 +382,9 @@ namespace VortexMFT.Parsers
             {
                 if (offset + 24 > data.Length) return null;
 
-                // This value is read at 0x02, which in an index entry header is the data length,
-                // not the key length. It gates how many of the following fields are present.
-                ushort keyLength = BitConverter.ToUInt16(data, offset + 0x02);
+                // The data length at 0x02 of the index entry header gates how many of the
+                // following fields are present.
+                ushort dataLength = BitConverter.ToUInt16(data, offset + 0x02);
                 ushort flags = BitConverter.ToUInt16(data, offset + 0x0C);
                 // Flag 0x02 marks the last entry of a node, which has no key. Returning null there
                 // ends the walk in the caller.
@@ -406,7 +406,7 @@ namespace VortexMFT.Parsers
                 ExtractV1UuidData(objectIdBytes, entry);
 
                 int dataOffset = keyOffset + 16;
-                if (keyLength >= 0x08 && dataOffset + 8 <= data.Length)
+                if (dataLength >= 0x08 && dataOffset + 8 <= data.Length)
                 {
                     long fileRef = BitConverter.ToInt64(data, dataOffset);
                     entry.TargetFileReferenceNumber = fileRef;
@@ -416,21 +416,21 @@ namespace VortexMFT.Parsers
                     entry.TargetSequenceNumber = (int)((fileRef >> 48) & 0xFFFF);
                 }
 
-                if (keyLength >= 0x18 && dataOffset + 24 <= data.Length)
+                if (dataLength >= 0x18 && dataOffset + 24 <= data.Length)
                 {
                     byte[] birthVolumeIdBytes = new byte[16];
                     Array.Copy(data, dataOffset + 8, birthVolumeIdBytes, 0, 16);
                     entry.BirthVolumeId = new Guid(birthVolumeIdBytes).ToString();
                 }
 
-                if (keyLength >= 0x28 && dataOffset + 40 <= data.Length)
+                if (dataLength >= 0x28 && dataOffset + 40 <= data.Length)
                 {
                     byte[] birthObjIdBytes = new byte[16];
                     Array.Copy(data, dataOffset + 24, birthObjIdBytes, 0, 16);
                     entry.BirthObjectId = new Guid(birthObjIdBytes).ToString();
                 }
 
-                if (keyLength >= 0x38 && dataOffset + 56 <= data.Length)
+                if (dataLength >= 0x38 && dataOffset + 56 <= data.Length)
                 {
                     byte[] domainIdBytes = new byte[16];
                     Array.Copy(data, dataOffset + 40, domainIdBytes, 0, 16);

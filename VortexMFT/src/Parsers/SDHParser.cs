@@ -34,19 +34,19 @@ namespace VortexMFT.Parsers
                 if (rawMftData == null || rawMftData.Length < 10 * MFT_RECORD_SIZE)
                     return entries;
 
-                // $SDH is MFT record #9 (10th record)
-                int sdhOffset = 9 * MFT_RECORD_SIZE;
+                // $Secure, which holds $SDH, is MFT record #9 (10th record)
+                int secureOffset = 9 * MFT_RECORD_SIZE;
 
                 // Check FILE signature
-                if (rawMftData[sdhOffset] != 'F' || rawMftData[sdhOffset+1] != 'I' || 
-                    rawMftData[sdhOffset+2] != 'L' || rawMftData[sdhOffset+3] != 'E')
+                if (rawMftData[secureOffset] != 'F' || rawMftData[secureOffset+1] != 'I' || 
+                    rawMftData[secureOffset+2] != 'L' || rawMftData[secureOffset+3] != 'E')
                 {
                     return entries;  // Not a valid MFT record
                 }
 
                 // The fixup restores the sector tail bytes before any attribute is read; on
                 // failure nothing is returned.
-                byte[] record = ApplyFixup(rawMftData, sdhOffset, MFT_RECORD_SIZE);
+                byte[] record = ApplyFixup(rawMftData, secureOffset, MFT_RECORD_SIZE);
                 if (record == null)
                     return entries;
 
@@ -95,7 +95,7 @@ namespace VortexMFT.Parsers
 
                     // Move to next attribute
                     uint attrSize = BitConverter.ToUInt32(record, offset + 4);
-                    if (attrSize == 0 || attrSize > MFT_RECORD_SIZE || offset + attrSize > 1024)
+                    if (attrSize == 0 || attrSize > MFT_RECORD_SIZE || offset + attrSize > MFT_RECORD_SIZE)
                         break;
 
                     offset += (int)attrSize;
@@ -172,7 +172,7 @@ namespace VortexMFT.Parsers
                         break;
 
                     uint attrSize = BitConverter.ToUInt32(record, offset + 4);
-                    if (attrSize == 0 || attrSize > MFT_RECORD_SIZE || offset + attrSize > 1024)
+                    if (attrSize == 0 || attrSize > MFT_RECORD_SIZE || offset + attrSize > MFT_RECORD_SIZE)
                         break;
 
                     // Check if this is INDEX_ROOT or INDEX_ALLOCATION
@@ -307,9 +307,6 @@ namespace VortexMFT.Parsers
             {
                 if (offset + 24 > data.Length)
                     return null;
-
-                ushort dataLength = BitConverter.ToUInt16(data, offset + 0x02);
-                ushort entrySize = BitConverter.ToUInt16(data, offset + 0x08);
 
                 ushort flags = BitConverter.ToUInt16(data, offset + 0x0C);
                 // Flag 0x02 marks the terminating entry, which holds no key, so null here ends the
@@ -612,11 +609,11 @@ namespace VortexMFT.Parsers
                         else
                         {
                             // The physical byte position is the run's start cluster times
-                            // BytesPerCluster plus the bytes skipped inside this run; despite its
-                            // name it is a byte offset, not a sector number. Example: cluster 100
-                            // at 4096 bytes per cluster with 0 skipped reads from byte 409600.
-                            long diskLba = (run.StartCluster * boot.BytesPerCluster + skipBytes);
-                            byte[] chunk = diskReader.ReadBytes(diskLba, (uint)readBytes);
+                            // BytesPerCluster plus the bytes skipped inside this run. Example:
+                            // cluster 100 at 4096 bytes per cluster with 0 skipped reads from byte
+                            // 409600.
+                            long diskOffset = (run.StartCluster * boot.BytesPerCluster + skipBytes);
+                            byte[] chunk = diskReader.ReadBytes(diskOffset, (uint)readBytes);
                             // The chunk is copied at bytesRead, so output stays contiguous only
                             // while each read returns exactly readBytes; any sparse or skipped
                             // span has already advanced bytesRead.
@@ -732,7 +729,7 @@ namespace VortexMFT.Parsers
                         break;
 
                     uint attrSize = BitConverter.ToUInt32(record, offset + 4);
-                    if (attrSize == 0 || attrSize > MFT_RECORD_SIZE || offset + attrSize > 1024)
+                    if (attrSize == 0 || attrSize > MFT_RECORD_SIZE || offset + attrSize > MFT_RECORD_SIZE)
                         break;
 
                     if (attrType == ATTR_ATTRIBUTE_LIST)
@@ -947,14 +944,14 @@ namespace VortexMFT.Parsers
                 if (rawMftData == null || rawMftData.Length < 10 * MFT_RECORD_SIZE)
                     return null;
                 
-                // $SDH is MFT record #9
-                int sdhOffset = 9 * MFT_RECORD_SIZE;
+                // $Secure, which holds $SDS, is MFT record #9
+                int secureOffset = 9 * MFT_RECORD_SIZE;
                 
-                if (rawMftData[sdhOffset] != 'F' || rawMftData[sdhOffset+1] != 'I' ||
-                    rawMftData[sdhOffset+2] != 'L' || rawMftData[sdhOffset+3] != 'E')
+                if (rawMftData[secureOffset] != 'F' || rawMftData[secureOffset+1] != 'I' ||
+                    rawMftData[secureOffset+2] != 'L' || rawMftData[secureOffset+3] != 'E')
                     return null;
                 
-                byte[] record = ApplyFixup(rawMftData, sdhOffset, MFT_RECORD_SIZE);
+                byte[] record = ApplyFixup(rawMftData, secureOffset, MFT_RECORD_SIZE);
                 if (record == null)
                     return null;
                 
@@ -973,7 +970,7 @@ namespace VortexMFT.Parsers
                     }
                     
                     uint attrSize = BitConverter.ToUInt32(record, offset + 4);
-                    if (attrSize == 0 || attrSize > MFT_RECORD_SIZE || offset + attrSize > 1024)
+                    if (attrSize == 0 || attrSize > MFT_RECORD_SIZE || offset + attrSize > MFT_RECORD_SIZE)
                         break;
                     
                     offset += (int)attrSize;
@@ -1027,7 +1024,7 @@ namespace VortexMFT.Parsers
                     if (attrType == 0xFFFFFFFF) break;
                     
                     uint attrSize = BitConverter.ToUInt32(record, offset + 4);
-                    if (attrSize == 0 || attrSize > MFT_RECORD_SIZE || offset + attrSize > 1024)
+                    if (attrSize == 0 || attrSize > MFT_RECORD_SIZE || offset + attrSize > MFT_RECORD_SIZE)
                         break;
                     
                     if (attrType == ATTR_DATA)  // Named DATA attribute - may be $SDS

@@ -148,11 +148,11 @@ namespace VortexMFT.Parsers
                                             if (extRec != null)
                                             {
                                                 currentCluster = 0;
-                                                var extRuns = FindJStreamDataRuns(extRec, ref currentCluster, out long dummySize);
+                                                var extRuns = FindJStreamDataRuns(extRec, ref currentCluster, out long extentSize);
                                                 allRuns.AddRange(extRuns);
                                                 // Only the largest reported size is kept. Extension
                                                 // records may carry zero or partial sizes.
-                                                if (dummySize > totalSize) totalSize = dummySize;
+                                                if (extentSize > totalSize) totalSize = extentSize;
                                             }
                                         }
                                     }
@@ -222,8 +222,8 @@ namespace VortexMFT.Parsers
                             {
                                 ushort dataRunOffset = BitConverter.ToUInt16(record, offset + 32);
                                 long realSize = BitConverter.ToInt64(record, offset + 48);
-                                long dummy = 0;
-                                var runs = ParseDataRuns(record, offset + dataRunOffset, ref dummy);
+                                long currentCluster = 0;
+                                var runs = ParseDataRuns(record, offset + dataRunOffset, ref currentCluster);
                                 return ReadDataFromRuns(diskReader, runs, bootSector, 0, realSize);
                             }
                         }
@@ -324,10 +324,10 @@ namespace VortexMFT.Parsers
             {
                 while (offset < data.Length)
                 {
-                    byte type = data[offset];
-                    if (type == 0x00) break;
-                    int lenField = type & 0x0F;
-                    int offsetField = (type >> 4) & 0x0F;
+                    byte header = data[offset];
+                    if (header == 0x00) break;
+                    int lenField = header & 0x0F;
+                    int offsetField = (header >> 4) & 0x0F;
 
                     if (lenField == 0 || lenField > 8 || offsetField > 8) break;
                     offset++;

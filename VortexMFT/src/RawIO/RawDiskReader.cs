@@ -89,36 +89,29 @@ namespace VortexMFT.RawIO
             if (driveHandle == null || driveHandle.IsInvalid)
                 throw new InvalidOperationException("Drive handle is not open");
 
-            try
+            // For example, offset 1,000 and length 100 read 1,024 bytes from 512, then skip
+            // 488.
+            long alignedOffset = (offset / 512) * 512;
+            uint alignedLength = (((uint)(offset - alignedOffset) + length + 511) / 512) * 512;
+
+            byte[] buffer = new byte[alignedLength];
+            if (!SetFilePointerEx(driveHandle, alignedOffset, out _, 0))
+                throw new Win32Exception(Marshal.GetLastWin32Error());
+
+            if (!ReadFile(driveHandle, buffer, alignedLength, out uint bytesRead, IntPtr.Zero))
+                throw new Win32Exception(Marshal.GetLastWin32Error());
+
+            if (alignedOffset != offset || alignedLength != length)
             {
-                // For example, offset 1,000 and length 100 read 1,024 bytes from 512, then skip
-                // 488.
-                long alignedOffset = (offset / 512) * 512;
-                uint alignedLength = (((uint)(offset - alignedOffset) + length + 511) / 512) * 512;
-
-                byte[] buffer = new byte[alignedLength];
-                if (!SetFilePointerEx(driveHandle, alignedOffset, out _, 0))
-                    throw new Win32Exception(Marshal.GetLastWin32Error());
-
-                if (!ReadFile(driveHandle, buffer, alignedLength, out uint bytesRead, IntPtr.Zero))
-                    throw new Win32Exception(Marshal.GetLastWin32Error());
-
-                if (alignedOffset != offset || alignedLength != length)
-                {
-                    int skipBytes = (int)(offset - alignedOffset);
-                    byte[] result = new byte[length];
-                    // Copies only what was actually read. The rest of the result stays zero.
-                    Array.Copy(buffer, skipBytes, result, 0, Math.Min(length, bytesRead - skipBytes));
-                    return result;
-                }
-
-                // An already aligned request returns the read buffer as is.
-                return buffer;
+                int skipBytes = (int)(offset - alignedOffset);
+                byte[] result = new byte[length];
+                // Copies only what was actually read. The rest of the result stays zero.
+                Array.Copy(buffer, skipBytes, result, 0, Math.Min(length, bytesRead - skipBytes));
+                return result;
             }
-            catch (Exception)
-            {
-                throw;
-            }
+
+            // An already aligned request returns the read buffer as is.
+            return buffer;
         }
 
         public byte[] ReadSectors(long startSector, uint sectorCount, uint sectorSize = 512)

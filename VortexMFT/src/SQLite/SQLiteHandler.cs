@@ -39,7 +39,7 @@ namespace VortexMFT.SQLite
                 }
                 connection.Commit();
             }
-            catch (Exception ex)
+            catch
             {
                 connection.Rollback();
                 throw;
@@ -52,7 +52,7 @@ namespace VortexMFT.SQLite
             // taken as the local one. Any other MAC on a live file is reported. NOT IN with LIMIT
             // 1 excludes exactly one MAC per drive, and on a tie the choice among equal counts is
             // not fixed.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -74,7 +74,7 @@ namespace VortexMFT.SQLite
 
             // 604800 seconds is 7 days. The object ID time and the MFT creation time must differ
             // by more than a week, and only object IDs carrying a non-baseline MAC are checked.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -98,7 +98,7 @@ namespace VortexMFT.SQLite
             // Ghost Dropper links object IDs to journal deletes through the file reference number
             // alone, since the USN table has no drive. Only a MAC other than the drive's baseline
             // counts, as in Lateral Movement.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -120,7 +120,7 @@ namespace VortexMFT.SQLite
 
             // Hidden File means the directory index still lists a non-slack entry whose MFT record
             // is marked deleted. Names starting "~$" are skipped.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -142,35 +142,21 @@ namespace VortexMFT.SQLite
         /// Runs one statement on the writer connection. Any failure goes to the caller, so the
         /// enclosing transaction in GenerateAllAnomalies rolls back.
         /// </summary>
-        private void TryRunBlock(string sql, string label)
+        private void RunBlock(string sql, string label)
         {
-            try
-            {
-                connection.Execute(sql);
-            }
-            catch (Exception ex)
-            {
-                throw;
-            }
+            connection.Execute(sql);
         }
 
         public int GetTotalAnomalies()
         {
-            try
-            {
-                if (connection == null) return 0;
-                return connection.ExecuteScalar<int>("SELECT COUNT(*) FROM Anomalies");
-            }
-            catch (Exception ex)
-            {
-                throw;
-            }
+            if (connection == null) return 0;
+            return connection.ExecuteScalar<int>("SELECT COUNT(*) FROM Anomalies");
         }
         private void GenerateMftAnomalies()
         {
             // Between 3600 and 2592000 seconds means a creation time in $STANDARD_INFORMATION that
             // is 1 hour to 30 days later than the one in $FILE_NAME. BETWEEN includes both ends.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Severity, SeverityWeight)
@@ -188,7 +174,7 @@ namespace VortexMFT.SQLite
 
             // GROUP BY with HAVING COUNT(*) = 1 keeps only SecurityIds used by exactly one active
             // executable-type file. Each group has one row, so the columns come from that file.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -208,7 +194,7 @@ namespace VortexMFT.SQLite
             // The CASE has to mirror the WHERE: the first branch is a creation time in
             // $STANDARD_INFORMATION more than 30 days after the one in $FILE_NAME. Every other
             // matching row is the "predates" branch with a zero fraction.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Severity, SeverityWeight)
@@ -233,7 +219,7 @@ namespace VortexMFT.SQLite
 
             // The cross join pairs each $UsnJrnl record with the record for entry 5 on its own
             // drive. A hit means the journal was created more than 30 days after the volume root.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -250,7 +236,7 @@ namespace VortexMFT.SQLite
                       AND (mft.Created0x10_Epoch - root.Created0x10_Epoch) > 2592000", "Journal Erasure");
 
             // Entries 0 to 27 are excluded, so metadata records with a zero LSN are not reported.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -270,7 +256,7 @@ namespace VortexMFT.SQLite
             // The MATCH uses quoted phrases, so the path tokens "Windows System32" or "Windows
             // SysWOW64" must appear in sequence. MftFts is keyed by the MFT rowid, so the MFT
             // row's own rowid is what is compared, not its EntryNumber.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -289,7 +275,7 @@ namespace VortexMFT.SQLite
 
             // 31536000 seconds is 365 days. The file was created more than a year after its last
             // modification time, which is the pattern a copied-in old binary leaves.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -310,7 +296,7 @@ namespace VortexMFT.SQLite
 
             // Reported only for System32 or SysWOW64 records above entry 100000 whose slot has
             // been reused at least 110 times.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -332,30 +318,30 @@ namespace VortexMFT.SQLite
         {
             // Any working tables left by an earlier run are dropped first, so CREATE ... IF NOT
             // EXISTS below always copies the current USN data.
-            TryRunBlock("DROP TABLE IF EXISTS UsnRenameOld", "Cleanup UsnRenameOld");
-            TryRunBlock("DROP TABLE IF EXISTS UsnRenameNew", "Cleanup UsnRenameNew");
-            TryRunBlock("DROP TABLE IF EXISTS UsnDeletes", "Cleanup UsnDeletes");
-            TryRunBlock("DROP TABLE IF EXISTS UsnOverwrites", "Cleanup UsnOverwrites");
-            TryRunBlock("DROP TABLE IF EXISTS UsnCreates", "Cleanup UsnCreates");
+            RunBlock("DROP TABLE IF EXISTS UsnRenameOld", "Cleanup UsnRenameOld");
+            RunBlock("DROP TABLE IF EXISTS UsnRenameNew", "Cleanup UsnRenameNew");
+            RunBlock("DROP TABLE IF EXISTS UsnDeletes", "Cleanup UsnDeletes");
+            RunBlock("DROP TABLE IF EXISTS UsnOverwrites", "Cleanup UsnOverwrites");
+            RunBlock("DROP TABLE IF EXISTS UsnCreates", "Cleanup UsnCreates");
 
             // Each working table holds one USN record type. The indexes on (FileReferenceNumber,
             // UpdateSequenceNumber) back the ordered self-joins below.
-            TryRunBlock("CREATE TEMP TABLE IF NOT EXISTS UsnRenameOld AS SELECT * FROM USN WHERE IsRenameOldName = 1", "Temp UsnRenameOld");
-            TryRunBlock("CREATE TEMP TABLE IF NOT EXISTS UsnRenameNew AS SELECT * FROM USN WHERE IsRenameNewName = 1", "Temp UsnRenameNew");
-            TryRunBlock("CREATE TEMP TABLE IF NOT EXISTS UsnDeletes AS SELECT * FROM USN WHERE IsFileDelete = 1", "Temp UsnDeletes");
-            TryRunBlock("CREATE TEMP TABLE IF NOT EXISTS UsnOverwrites AS SELECT * FROM USN WHERE IsDataOverwrite = 1 OR IsDataTruncation = 1", "Temp UsnOverwrites");
-            TryRunBlock("CREATE TEMP TABLE IF NOT EXISTS UsnCreates AS SELECT * FROM USN WHERE IsFileCreate = 1", "Temp UsnCreates");
+            RunBlock("CREATE TEMP TABLE IF NOT EXISTS UsnRenameOld AS SELECT * FROM USN WHERE IsRenameOldName = 1", "Temp UsnRenameOld");
+            RunBlock("CREATE TEMP TABLE IF NOT EXISTS UsnRenameNew AS SELECT * FROM USN WHERE IsRenameNewName = 1", "Temp UsnRenameNew");
+            RunBlock("CREATE TEMP TABLE IF NOT EXISTS UsnDeletes AS SELECT * FROM USN WHERE IsFileDelete = 1", "Temp UsnDeletes");
+            RunBlock("CREATE TEMP TABLE IF NOT EXISTS UsnOverwrites AS SELECT * FROM USN WHERE IsDataOverwrite = 1 OR IsDataTruncation = 1", "Temp UsnOverwrites");
+            RunBlock("CREATE TEMP TABLE IF NOT EXISTS UsnCreates AS SELECT * FROM USN WHERE IsFileCreate = 1", "Temp UsnCreates");
 
-            TryRunBlock("CREATE INDEX IF NOT EXISTS idx_usnold_frn_seq ON UsnRenameOld(FileReferenceNumber, UpdateSequenceNumber)", "Index UsnRenameOld");
-            TryRunBlock("CREATE INDEX IF NOT EXISTS idx_usnnew_frn_seq ON UsnRenameNew(FileReferenceNumber, UpdateSequenceNumber)", "Index UsnRenameNew");
-            TryRunBlock("CREATE INDEX IF NOT EXISTS idx_usndel_frn_seq ON UsnDeletes(FileReferenceNumber, UpdateSequenceNumber)", "Index UsnDeletes");
-            TryRunBlock("CREATE INDEX IF NOT EXISTS idx_usnovr_frn_seq ON UsnOverwrites(FileReferenceNumber, UpdateSequenceNumber)", "Index UsnOverwrites");
-            TryRunBlock("CREATE INDEX IF NOT EXISTS idx_usncre_frn_seq ON UsnCreates(FileReferenceNumber, UpdateSequenceNumber)", "Index UsnCreates");
+            RunBlock("CREATE INDEX IF NOT EXISTS idx_usnold_frn_seq ON UsnRenameOld(FileReferenceNumber, UpdateSequenceNumber)", "Index UsnRenameOld");
+            RunBlock("CREATE INDEX IF NOT EXISTS idx_usnnew_frn_seq ON UsnRenameNew(FileReferenceNumber, UpdateSequenceNumber)", "Index UsnRenameNew");
+            RunBlock("CREATE INDEX IF NOT EXISTS idx_usndel_frn_seq ON UsnDeletes(FileReferenceNumber, UpdateSequenceNumber)", "Index UsnDeletes");
+            RunBlock("CREATE INDEX IF NOT EXISTS idx_usnovr_frn_seq ON UsnOverwrites(FileReferenceNumber, UpdateSequenceNumber)", "Index UsnOverwrites");
+            RunBlock("CREATE INDEX IF NOT EXISTS idx_usncre_frn_seq ON UsnCreates(FileReferenceNumber, UpdateSequenceNumber)", "Index UsnCreates");
 
             // USN numbers give the order: old name, then new name, then delete. The whole sequence
             // must span fewer than 5000 USN units from the first record. DriveLetter is '' for
             // every USN rule.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -376,7 +362,7 @@ namespace VortexMFT.SQLite
 
             // An overwrite or truncation must be followed by a delete of the same file within 5000
             // USN units.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -394,7 +380,7 @@ namespace VortexMFT.SQLite
 
             // A .sys file created under AppData or Temp and then deleted or given new security
             // within 5000 USN units. Ext = 'sys' here is case-sensitive.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -414,7 +400,7 @@ namespace VortexMFT.SQLite
 
             // The new name lies in $Recycle.Bin, followed by a close or security change. The
             // timestamp reported is that of the third record.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -433,7 +419,7 @@ namespace VortexMFT.SQLite
                       AND (u1.Ext COLLATE NOCASE IN ('exe', 'dll', 'ps1', 'bat', 'txt') OR u2.Ext COLLATE NOCASE IN ('exe', 'dll', 'ps1', 'bat', 'txt'))
                       AND (u3.UpdateSequenceNumber - u1.UpdateSequenceNumber) < 5000", "Recycle Bin Deletion");
 
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -461,7 +447,7 @@ namespace VortexMFT.SQLite
 
             // Overwrite, then a basic-info change, then a close, which is the sequence an Explorer
             // copy leaves. Development and AppData Microsoft paths are skipped.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -484,7 +470,7 @@ namespace VortexMFT.SQLite
 
             // Truncation, then overwrite, then close, with no basic-info change in between. A
             // basic-info change would instead match the user-copy rule above.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -513,7 +499,7 @@ namespace VortexMFT.SQLite
             // The u1 to u2 join has no file condition: any earlier delete, or Recycle Bin
             // rename-out, at the same path as a later rename-in of a different file counts. The
             // window here is 10000 USN units.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -534,7 +520,7 @@ namespace VortexMFT.SQLite
 
             // A rename followed by a basic-info or EA change is treated as done through Explorer.
             // The Automated Rename rule below is its complement.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -554,7 +540,7 @@ namespace VortexMFT.SQLite
 
             // A rename followed by a close with no basic-info or EA change in between. Common
             // install, download and build paths are excluded.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -582,7 +568,7 @@ namespace VortexMFT.SQLite
 
             // Overwrite, then rename, then delete within 10000 USN units; archive extensions are
             // included.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -601,7 +587,7 @@ namespace VortexMFT.SQLite
 
             // A named-stream write on a file that was not created within the previous 5000 USN
             // units.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -625,7 +611,7 @@ namespace VortexMFT.SQLite
 
             // Deletes or truncations of .evtx files under winevt\Logs. Names starting "Archive-"
             // are excluded.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -645,7 +631,7 @@ namespace VortexMFT.SQLite
             // More than 20 rename-new records sharing exactly the same timestamp text. That text
             // has whole-second resolution, so this counts renames within one second across all
             // files.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -668,7 +654,7 @@ namespace VortexMFT.SQLite
 
             // Creates under the local Temp folder whose path looks like a 7-Zip, zip or RAR
             // extraction folder. In LIKE, '_' matches any single character.
-            TryRunBlock(@"
+            RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
                          FileName, Ext, FullPath, AnomalyType, Description, Other, Severity, SeverityWeight)
@@ -684,11 +670,11 @@ namespace VortexMFT.SQLite
                       AND (u1.FullPath LIKE '%7z%.tmp%' OR u1.FullPath LIKE '%Temp%_%.zip%' OR u1.FullPath LIKE '%Rar$%')", "Archive Opened");
 
             // The working tables are dropped at the end so they do not outlive the run.
-            TryRunBlock("DROP TABLE IF EXISTS UsnRenameOld", "Cleanup");
-            TryRunBlock("DROP TABLE IF EXISTS UsnRenameNew", "Cleanup");
-            TryRunBlock("DROP TABLE IF EXISTS UsnDeletes", "Cleanup");
-            TryRunBlock("DROP TABLE IF EXISTS UsnOverwrites", "Cleanup");
-            TryRunBlock("DROP TABLE IF EXISTS UsnCreates", "Cleanup");
+            RunBlock("DROP TABLE IF EXISTS UsnRenameOld", "Cleanup");
+            RunBlock("DROP TABLE IF EXISTS UsnRenameNew", "Cleanup");
+            RunBlock("DROP TABLE IF EXISTS UsnDeletes", "Cleanup");
+            RunBlock("DROP TABLE IF EXISTS UsnOverwrites", "Cleanup");
+            RunBlock("DROP TABLE IF EXISTS UsnCreates", "Cleanup");
         }
 
         public SQLiteHandler(string databasePath)
@@ -835,8 +821,8 @@ namespace VortexMFT.SQLite
                         BindInt64(stmt, 8, entry.FileSize);
                         // The derived sizes use binary units, so 1536 bytes gives 1.5 KB and
                         // 1048576 bytes gives 1.0 MB.
-                        BindDouble(stmt, 9, (double)entry.FileSize / 1024.0);
-                        BindDouble(stmt, 10, (double)entry.FileSize / 1048576.0);
+                        BindDouble(stmt, 9, entry.FileSize / 1024.0);
+                        BindDouble(stmt, 10, entry.FileSize / 1048576.0);
                         BindInt(stmt, 11, entry.IsDirectory ? 1 : 0);
                         BindInt(stmt, 12, entry.SILessThanFN ? 1 : 0);
                         BindInt64(stmt, 13, entry.SiFlags);
@@ -874,7 +860,7 @@ namespace VortexMFT.SQLite
                 
                 connection.Commit();
             }
-            catch (Exception ex)
+            catch
             {
                 connection.Rollback();
                 throw;
@@ -955,7 +941,7 @@ namespace VortexMFT.SQLite
                 }
                 connection.Commit();
             }
-            catch (Exception ex)
+            catch
             {
                 connection.Rollback();
                 throw;
@@ -987,13 +973,13 @@ namespace VortexMFT.SQLite
                         BindInt64(stmt, 2, entry.ClientPreviousLSN);
                         BindInt64(stmt, 3, entry.ClientUndoNextLSN);
                         BindInt64(stmt, 4, entry.TransactionId);
-                        BindInt(stmt, 5, (int)entry.RedoOperation);
+                        BindInt(stmt, 5, entry.RedoOperation);
                         BindText(stmt, 6, entry.RedoOperationName);
-                        BindInt(stmt, 7, (int)entry.UndoOperation);
+                        BindInt(stmt, 7, entry.UndoOperation);
                         BindText(stmt, 8, entry.UndoOperationName);
                         BindInt64(stmt, 9, entry.TargetFileReferenceNumber);
                         BindInt64(stmt, 10, entry.TargetEntryNumber);
-                        BindInt(stmt, 11, (int)entry.TargetSequenceNumber);
+                        BindInt(stmt, 11, entry.TargetSequenceNumber);
                         BindInt64(stmt, 12, (long)entry.TargetVCN);
                         BindInt64(stmt, 13, (long)entry.TargetLCN);
                         BindText(stmt, 14, entry.DriveLetter);
@@ -1102,15 +1088,13 @@ namespace VortexMFT.SQLite
                 
                 // After the SDH rows are committed, the MFT usage of each SecurityId is counted on
                 // its own drive. IFNULL sets descriptors used by no file to 0 instead of NULL.
-                string sql1 = @"CREATE TEMP TABLE IF NOT EXISTS SecurityCounts AS SELECT SecurityId, DriveLetter, COUNT(*) AS UsageCount, SUM(CASE WHEN HasNullDacl = 1 THEN 1 ELSE 0 END) AS NullDaclFiles FROM MFT WHERE SecurityId != 0 GROUP BY SecurityId, DriveLetter";
-                connection.Execute(sql1);
+                connection.Execute(@"CREATE TEMP TABLE IF NOT EXISTS SecurityCounts AS SELECT SecurityId, DriveLetter, COUNT(*) AS UsageCount, SUM(CASE WHEN HasNullDacl = 1 THEN 1 ELSE 0 END) AS NullDaclFiles FROM MFT WHERE SecurityId != 0 GROUP BY SecurityId, DriveLetter");
 
-                string sql2 = @"UPDATE SDHIndex SET UsageCount = IFNULL((SELECT UsageCount FROM SecurityCounts WHERE SecurityCounts.SecurityId = SDHIndex.SecurityId AND SecurityCounts.DriveLetter = SDHIndex.DriveLetter), 0), NullDaclFiles = IFNULL((SELECT NullDaclFiles FROM SecurityCounts WHERE SecurityCounts.SecurityId = SDHIndex.SecurityId AND SecurityCounts.DriveLetter = SDHIndex.DriveLetter), 0)";
-                connection.Execute(sql2);
+                connection.Execute(@"UPDATE SDHIndex SET UsageCount = IFNULL((SELECT UsageCount FROM SecurityCounts WHERE SecurityCounts.SecurityId = SDHIndex.SecurityId AND SecurityCounts.DriveLetter = SDHIndex.DriveLetter), 0), NullDaclFiles = IFNULL((SELECT NullDaclFiles FROM SecurityCounts WHERE SecurityCounts.SecurityId = SDHIndex.SecurityId AND SecurityCounts.DriveLetter = SDHIndex.DriveLetter), 0)");
                 
                 connection.Execute("DROP TABLE IF EXISTS SecurityCounts");
             }
-            catch (Exception ex)
+            catch
             {
                 connection.Rollback();
                 throw;
@@ -1134,7 +1118,7 @@ namespace VortexMFT.SQLite
                         raw.sqlite3_bind_text(stmt, 1, entry.ObjectId ?? string.Empty);
                         raw.sqlite3_bind_int64(stmt, 2, entry.TargetFileReferenceNumber);
                         raw.sqlite3_bind_int64(stmt, 3, entry.TargetEntryNumber);
-                        raw.sqlite3_bind_int64(stmt, 4, (long)entry.TargetSequenceNumber);
+                        raw.sqlite3_bind_int64(stmt, 4, entry.TargetSequenceNumber);
                         raw.sqlite3_bind_text(stmt, 5, entry.FullPath ?? string.Empty);
                         raw.sqlite3_bind_text(stmt, 6, entry.BirthVolumeId ?? string.Empty);
                         raw.sqlite3_bind_text(stmt, 7, entry.BirthObjectId ?? string.Empty);
@@ -1154,7 +1138,7 @@ namespace VortexMFT.SQLite
                 }
                 connection.Commit();
             }
-            catch (Exception ex)
+            catch
             {
                 connection.Rollback();
                 throw;
@@ -1373,11 +1357,11 @@ namespace VortexMFT.SQLite
                 string searchText = filter.SearchText;
                 // Only columns indexed in UsnFts may use MATCH. Any other column always falls back
                 // to LIKE.
-                bool isProbablySearchable = dbCol == "UpdateTimestamp" || dbCol == "FullPath" || dbCol == "Ext" || dbCol == "UpdateReasons" || dbCol == "PrimaryAction";
+                bool isFtsColumn = dbCol == "UpdateTimestamp" || dbCol == "FullPath" || dbCol == "Ext" || dbCol == "UpdateReasons" || dbCol == "PrimaryAction";
 
                 if (filter.Mode == ColumnFilter.FilterMode.Text)
                 {
-                    ApplyFtsOrLikeOrGroup(ftsConditions, standardConditions, parameters, dbCol, "u." + dbCol, searchText, isProbablySearchable, dbCol == "FullPath" || dbCol == "ParentPath");
+                    ApplyFtsOrLikeOrGroup(ftsConditions, standardConditions, parameters, dbCol, "u." + dbCol, searchText, isFtsColumn, dbCol == "FullPath" || dbCol == "ParentPath");
                 }
                 else if (filter.Mode == ColumnFilter.FilterMode.Negated)
                 {
@@ -1420,10 +1404,10 @@ namespace VortexMFT.SQLite
                         // "-5-3", splits into three parts and adds nothing.
                         if (term.Contains("-"))
                         {
-                            string[] parts2 = term.Split('-');
-                            if (parts2.Length == 2 &&
-                                double.TryParse(parts2[0].Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double val1) &&
-                                double.TryParse(parts2[1].Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double val2))
+                            string[] bounds = term.Split('-');
+                            if (bounds.Length == 2 &&
+                                double.TryParse(bounds[0].Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double val1) &&
+                                double.TryParse(bounds[1].Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double val2))
                             {
                                 parts.Add("CAST(u." + dbCol + " AS REAL) BETWEEN ? AND ?");
                                 parameters.Add(val1);
@@ -1495,7 +1479,6 @@ namespace VortexMFT.SQLite
             }
             else
             {
-                query = query ?? "";
                 // Merge extraCondition with existing standard conditions for a single WHERE clause
                 var allConditions = new List<string>(standardConditions);
                 if (hasExtra) allConditions.Add(extraCondition);
@@ -1605,14 +1588,14 @@ namespace VortexMFT.SQLite
                     else if (searchText.Equals("false", StringComparison.OrdinalIgnoreCase)) searchText = "0";
                 }
 
-                bool isProbablySearchable = dbCol == "FileName" || dbCol == "Extension" || dbCol == "FileSize" || dbCol == "IsDeleted" ||
+                bool isFtsColumn = dbCol == "FileName" || dbCol == "Extension" || dbCol == "FileSize" || dbCol == "IsDeleted" ||
                                             dbCol == "Created0x10" || dbCol == "Created0x30" || dbCol == "LastModified0x10" ||
                                             dbCol == "LastRecordChange0x10" || dbCol == "LastAccess0x10" || dbCol == "SiFlagsText" ||
                                             dbCol == "ZoneIdContents" || dbCol == "FullPath";
 
                 if (filter.Mode == ColumnFilter.FilterMode.Text)
                 {
-                    ApplyFtsOrLikeOrGroup(ftsConditions, standardConditions, parameters, dbCol, "m." + dbCol, searchText, isProbablySearchable, dbCol == "FullPath" || dbCol == "ParentPath");
+                    ApplyFtsOrLikeOrGroup(ftsConditions, standardConditions, parameters, dbCol, "m." + dbCol, searchText, isFtsColumn, dbCol == "FullPath" || dbCol == "ParentPath");
                 }
                 else if (filter.Mode == ColumnFilter.FilterMode.Negated)
                 {
@@ -1644,10 +1627,10 @@ namespace VortexMFT.SQLite
                     {
                         if (term.Contains("-"))
                         {
-                            string[] parts2 = term.Split('-');
-                            if (parts2.Length == 2 &&
-                                double.TryParse(parts2[0].Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double val1) &&
-                                double.TryParse(parts2[1].Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double val2))
+                            string[] bounds = term.Split('-');
+                            if (bounds.Length == 2 &&
+                                double.TryParse(bounds[0].Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double val1) &&
+                                double.TryParse(bounds[1].Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double val2))
                             {
                                 parts.Add("CAST(m." + dbCol + " AS REAL) BETWEEN ? AND ?");
                                 parameters.Add(val1);
@@ -1704,7 +1687,6 @@ namespace VortexMFT.SQLite
             }
             else
             {
-                query = query ?? "";
                 if (standardConditions.Count > 0)
                     query = query + " WHERE " + string.Join(" AND ", standardConditions);
             }
@@ -1727,12 +1709,11 @@ namespace VortexMFT.SQLite
             // through LIKE so the filter behaves like users expect a
             // 'Contains' filter to: case-insensitive substring match
             // against the raw stored string.
-            string s = text;
             // Any character other than a letter, digit or space sends the term to LIKE. For
             // example, "a.exe" gives true and "notepad" gives false.
-            for (int k = 0; k < s.Length; k++)
+            for (int k = 0; k < text.Length; k++)
             {
-                char c = s[k];
+                char c = text[k];
                 if (!char.IsLetterOrDigit(c) && c != ' ')
                     return true;
             }
@@ -1842,8 +1823,8 @@ namespace VortexMFT.SQLite
                         {
                             if (t.Contains("-"))
                             {
-                                string[] parts2 = t.Split('-');
-                                if (parts2.Length == 2 && double.TryParse(parts2[0].Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out double v1) && double.TryParse(parts2[1].Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out double v2))
+                                string[] bounds = t.Split('-');
+                                if (bounds.Length == 2 && double.TryParse(bounds[0].Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out double v1) && double.TryParse(bounds[1].Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out double v2))
                                 { parts.Add("CAST(" + dbCol + " AS REAL) BETWEEN ? AND ?"); parameters.Add(v1); parameters.Add(v2); }
                             }
                         }
@@ -1936,11 +1917,11 @@ namespace VortexMFT.SQLite
                 if (string.IsNullOrEmpty(dbCol)) continue;
 
                 string searchText = filter.SearchText;
-                bool isProbablySearchable = dbCol == "RedoOperationName" || dbCol == "UndoOperationName" || dbCol == "TargetPath" || dbCol == "MFTLastRecordChange";
+                bool isFtsColumn = dbCol == "RedoOperationName" || dbCol == "UndoOperationName" || dbCol == "TargetPath" || dbCol == "MFTLastRecordChange";
 
                 if (filter.Mode == ColumnFilter.FilterMode.Text)
                 {
-                    ApplyFtsOrLikeOrGroup(ftsConditions, standardConditions, parameters, dbCol, "l." + dbCol, searchText, isProbablySearchable, false);
+                    ApplyFtsOrLikeOrGroup(ftsConditions, standardConditions, parameters, dbCol, "l." + dbCol, searchText, isFtsColumn, false);
                 }
                 else if (filter.Mode == ColumnFilter.FilterMode.Negated)
                 {
@@ -1972,10 +1953,10 @@ namespace VortexMFT.SQLite
                     {
                         if (term.Contains("-"))
                         {
-                            string[] parts2 = term.Split('-');
-                            if (parts2.Length == 2 &&
-                                double.TryParse(parts2[0].Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double val1) &&
-                                double.TryParse(parts2[1].Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double val2))
+                            string[] bounds = term.Split('-');
+                            if (bounds.Length == 2 &&
+                                double.TryParse(bounds[0].Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double val1) &&
+                                double.TryParse(bounds[1].Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double val2))
                             {
                                 parts.Add("CAST(l." + dbCol + " AS REAL) BETWEEN ? AND ?");
                                 parameters.Add(val1);
@@ -2027,7 +2008,6 @@ namespace VortexMFT.SQLite
             }
             else
             {
-                query = query ?? "";
                 if (standardConditions.Count > 0)
                     query = query + " WHERE " + string.Join(" AND ", standardConditions);
             }
@@ -2687,7 +2667,7 @@ namespace VortexMFT.SQLite
                        OR LastRecordChange0x10 = '' OR LastRecordChange0x30 = ''
                        OR LastAccess0x10 = '' OR LastAccess0x30 = ''");
             }
-            catch (Exception ex)
+            catch
             {
                 throw;
             }
@@ -2796,7 +2776,7 @@ namespace VortexMFT.SQLite
                             END");
                 }
             }
-            catch (Exception ex)
+            catch
             {
                 throw;
             }
