@@ -6,14 +6,13 @@ using System.Linq;
 using System.Collections;
 using System.Data;
 using System.Diagnostics;
-using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Data;
+using VortexMFT.Util;
 
 namespace Vortex.UI.Controls
 {
@@ -382,7 +381,7 @@ namespace Vortex.UI.Controls
                 string header = GetParentColumnHeaderString(tgb);
                 if (string.IsNullOrEmpty(header)) continue;
                 
-                if (!_columnFilterMode.ContainsKey(header)) _columnFilterMode[header] = 0;
+                if (!_columnFilterMode.ContainsKey(header)) _columnFilterMode[header] = ColumnFilter.FilterMode.Text;
                 UpdateToggleButtonVisual(tgb, header);
             }
         }
@@ -624,7 +623,7 @@ namespace Vortex.UI.Controls
                     {
                         if (!_columnFilterMode.ContainsKey(columnHeader))
                         {
-                            _columnFilterMode[columnHeader] = 0;
+                            _columnFilterMode[columnHeader] = ColumnFilter.FilterMode.Text;
                         }
                         UpdateToggleButtonVisual(toggleButton, columnHeader);
                     }
@@ -691,7 +690,7 @@ namespace Vortex.UI.Controls
                 string columnHeader = GetParentColumnHeaderString(toggleButton);
                 if (string.IsNullOrEmpty(columnHeader)) return;
 
-                int currentMode = _columnFilterMode.ContainsKey(columnHeader) ? _columnFilterMode[columnHeader] : 0;
+                int currentMode = _columnFilterMode.ContainsKey(columnHeader) ? _columnFilterMode[columnHeader] : ColumnFilter.FilterMode.Text;
                 
                 // Numeric columns cycle through all six modes in order 0 to 5; text columns only
                 // cycle 0, 1, 5 so they never reach the number-only modes.
@@ -703,17 +702,17 @@ namespace Vortex.UI.Controls
                 else
                 {
                     // Toggle between Contains (0), Not Contains (1), and Equals (5) for non-numeric
-                    if (currentMode == 0)
+                    if (currentMode == ColumnFilter.FilterMode.Text)
                     {
-                        _columnFilterMode[columnHeader] = 1;
+                        _columnFilterMode[columnHeader] = ColumnFilter.FilterMode.Negated;
                     }
-                    else if (currentMode == 1)
+                    else if (currentMode == ColumnFilter.FilterMode.Negated)
                     {
-                        _columnFilterMode[columnHeader] = 5;
+                        _columnFilterMode[columnHeader] = ColumnFilter.FilterMode.ExactMatch;
                     }
                     else
                     {
-                        _columnFilterMode[columnHeader] = 0;
+                        _columnFilterMode[columnHeader] = ColumnFilter.FilterMode.Text;
                     }
                 }
 
@@ -778,7 +777,7 @@ namespace Vortex.UI.Controls
                 {
                     _columnFilters[columnHeader] = selectedValue;
                     // A dropdown value is an exact choice, so it is stored in Equals mode.
-                    _columnFilterMode[columnHeader] = 5; // Equals logic
+                    _columnFilterMode[columnHeader] = ColumnFilter.FilterMode.ExactMatch;
                 }
                 
                 RefreshFilter();
@@ -852,7 +851,7 @@ namespace Vortex.UI.Controls
                 { 
                     ColumnName = kv.Key, 
                     SearchText = kv.Value, 
-                    Mode = _columnFilterMode.ContainsKey(kv.Key) ? _columnFilterMode[kv.Key] : 0 
+                    Mode = _columnFilterMode.ContainsKey(kv.Key) ? _columnFilterMode[kv.Key] : ColumnFilter.FilterMode.Text
                 });
             }
 
@@ -917,53 +916,53 @@ namespace Vortex.UI.Controls
             var border = VisualTreeHelper.GetChild(toggleButton, 0) as Border;
             if (border == null) return;
 
-            var contentPresenter = VisualTreeHelper.GetChild(border, 0) as TextBlock;
-            if (contentPresenter == null) return;
+            var modeSymbol = VisualTreeHelper.GetChild(border, 0) as TextBlock;
+            if (modeSymbol == null) return;
 
             switch (mode)
             {
-                case 0: // Default: Contains - Shows Green dot
-                    contentPresenter.Text = "●";
-                    contentPresenter.FontSize = 14;
-                    contentPresenter.FontWeight = System.Windows.FontWeights.Normal;
-                    contentPresenter.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 255, 0)); // Bright Green dot
+                case ColumnFilter.FilterMode.Text: // Default: Contains - Shows Green dot
+                    modeSymbol.Text = "●";
+                    modeSymbol.FontSize = 14;
+                    modeSymbol.FontWeight = System.Windows.FontWeights.Normal;
+                    modeSymbol.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 255, 0)); // Bright Green dot
                     // IsChecked only drives the background colour; the mode itself is kept in
                     // _columnFilterMode.
                     toggleButton.IsChecked = false; // Gray background
                     break;
-                case 1: // Inverted: Not Contains - Shows Red dot
-                    contentPresenter.Text = "●";
-                    contentPresenter.FontSize = 14;
-                    contentPresenter.FontWeight = System.Windows.FontWeights.Normal;
-                    contentPresenter.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 0, 0)); // Bright Red dot
+                case ColumnFilter.FilterMode.Negated: // Inverted: Not Contains - Shows Red dot
+                    modeSymbol.Text = "●";
+                    modeSymbol.FontSize = 14;
+                    modeSymbol.FontWeight = System.Windows.FontWeights.Normal;
+                    modeSymbol.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 0, 0)); // Bright Red dot
                     toggleButton.IsChecked = true; // Red background
                     break;
-                case 2: // Greater Than (>)
-                    contentPresenter.Text = "▶";
-                    contentPresenter.FontSize = 10;
-                    contentPresenter.FontWeight = System.Windows.FontWeights.Normal;
-                    contentPresenter.Foreground = new SolidColorBrush(System.Windows.Media.Colors.White);
+                case ColumnFilter.FilterMode.GreaterThan: // Greater Than (>)
+                    modeSymbol.Text = "▶";
+                    modeSymbol.FontSize = 10;
+                    modeSymbol.FontWeight = System.Windows.FontWeights.Normal;
+                    modeSymbol.Foreground = new SolidColorBrush(System.Windows.Media.Colors.White);
                     toggleButton.IsChecked = false; // Gray background
                     break;
-                case 3: // Less Than (<)
-                    contentPresenter.Text = "◀";
-                    contentPresenter.FontSize = 10;
-                    contentPresenter.FontWeight = System.Windows.FontWeights.Normal;
-                    contentPresenter.Foreground = new SolidColorBrush(System.Windows.Media.Colors.White);
+                case ColumnFilter.FilterMode.LessThan: // Less Than (<)
+                    modeSymbol.Text = "◀";
+                    modeSymbol.FontSize = 10;
+                    modeSymbol.FontWeight = System.Windows.FontWeights.Normal;
+                    modeSymbol.Foreground = new SolidColorBrush(System.Windows.Media.Colors.White);
                     toggleButton.IsChecked = false; // Gray background
                     break;
-                case 4: // Range (~ / between operator)
-                    contentPresenter.Text = "~";
-                    contentPresenter.FontSize = 14;
-                    contentPresenter.FontWeight = System.Windows.FontWeights.Bold;
-                    contentPresenter.Foreground = new SolidColorBrush(System.Windows.Media.Colors.White);
+                case ColumnFilter.FilterMode.InRange: // Range (~ / between operator)
+                    modeSymbol.Text = "~";
+                    modeSymbol.FontSize = 14;
+                    modeSymbol.FontWeight = System.Windows.FontWeights.Bold;
+                    modeSymbol.Foreground = new SolidColorBrush(System.Windows.Media.Colors.White);
                     toggleButton.IsChecked = false; // Gray background
                     break;
-                case 5: // Equals
-                    contentPresenter.Text = "=";
-                    contentPresenter.FontSize = 14;
-                    contentPresenter.FontWeight = System.Windows.FontWeights.Bold;
-                    contentPresenter.Foreground = new SolidColorBrush(System.Windows.Media.Colors.White);
+                case ColumnFilter.FilterMode.ExactMatch: // Equals
+                    modeSymbol.Text = "=";
+                    modeSymbol.FontSize = 14;
+                    modeSymbol.FontWeight = System.Windows.FontWeights.Bold;
+                    modeSymbol.Foreground = new SolidColorBrush(System.Windows.Media.Colors.White);
                     toggleButton.IsChecked = false; // Gray background
                     break;
             }
@@ -1041,11 +1040,11 @@ namespace Vortex.UI.Controls
         {
             if (string.IsNullOrWhiteSpace(searchText)) return true;
 
-            int mode = _columnFilterMode.ContainsKey(columnHeader) ? _columnFilterMode[columnHeader] : 0;
+            int mode = _columnFilterMode.ContainsKey(columnHeader) ? _columnFilterMode[columnHeader] : ColumnFilter.FilterMode.Text;
 
             // Equals compares the whole text case-insensitively, and dates use the same format the
             // generated columns display, so a value copied from a cell matches itself.
-            if (mode == 5) // Equals
+            if (mode == ColumnFilter.FilterMode.ExactMatch) // Equals
             {
                 // A null cell never equals anything, even a search that looks empty, because empty
                 // searches returned true above.
@@ -1092,7 +1091,7 @@ namespace Vortex.UI.Controls
                      propertyType == typeof(int?) || propertyType == typeof(long?) || propertyType == typeof(double?) || propertyType == typeof(float?) || propertyType == typeof(decimal?))
             {
                 // Check mode for Range ("5-3")
-                if (mode == 4 && searchText.Contains("-"))
+                if (mode == ColumnFilter.FilterMode.InRange && searchText.Contains("-"))
                 {
                     // A leading minus splits into more than two parts, so "-5-3" or "1--2" fails
                     // the Length == 2 test and the row does not match; only two non-negative
@@ -1113,11 +1112,11 @@ namespace Vortex.UI.Controls
                 else if (double.TryParse(searchText.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double numSearch))
                 {
                     double cellVal = Convert.ToDouble(value);
-                    if (mode == 2) // Greater Than
+                    if (mode == ColumnFilter.FilterMode.GreaterThan) // Greater Than
                     {
                         rawContainsMatch = cellVal > numSearch;
                     }
-                    else if (mode == 3) // Less Than
+                    else if (mode == ColumnFilter.FilterMode.LessThan) // Less Than
                     {
                         rawContainsMatch = cellVal < numSearch;
                     }
@@ -1150,7 +1149,7 @@ namespace Vortex.UI.Controls
 
             // Only mode 1 inverts; modes 2, 3 and 4 on non-numeric columns fall through to plain
             // contains matching, since those modes only test numbers.
-            if (mode == 1) // Invert logic (Doesn't Contain)
+            if (mode == ColumnFilter.FilterMode.Negated) // Invert logic (Doesn't Contain)
             {
                 return !rawContainsMatch;
             }

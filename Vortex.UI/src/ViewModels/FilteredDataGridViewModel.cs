@@ -222,12 +222,12 @@ namespace Vortex.UI.ViewModels
         {
             // Swap in a fresh source before cancelling the old one, so the superseded query sees
             // cancellation and any query started after this point reads only the new token.
-            var _filterCancellationTokenSourceCopy = _filterCancellationTokenSource;
+            var previousTokenSource = _filterCancellationTokenSource;
             _filterCancellationTokenSource = new CancellationTokenSource();
             var token = _filterCancellationTokenSource.Token;
 
-            _filterCancellationTokenSourceCopy?.Cancel();
-            _filterCancellationTokenSourceCopy?.Dispose();
+            previousTokenSource?.Cancel();
+            previousTokenSource?.Dispose();
 
             bool isCompleted = false;
             // The busy flag is raised only if the query is still running after 200 ms, so quick
@@ -261,7 +261,7 @@ namespace Vortex.UI.ViewModels
                 if (token.IsCancellationRequested) return;
                 var filterList = CurrentFilters;
 
-                // 1. Get total unfiltered count (FAST, runs on background thread)
+                // Get total unfiltered count (FAST, runs on background thread)
                 if (_unfilteredEntriesCount == -1)
                 {
                     // The total count is fetched only once and then reused until
@@ -276,13 +276,12 @@ namespace Vortex.UI.ViewModels
                 {
                     // if the dataset is not filtered, or aggregated, the exact
                     // matches are whatever the dataset is.
-                    var numberOfMatches = _unfilteredEntriesCount;
                     // With no filter and no sort, if the cached first page is already on display,
                     // no query is needed.
-                    if (_unfilteredEntries != null && numberOfMatches == _unfilteredEntriesCount && Entries == _unfilteredEntries)
+                    if (_unfilteredEntries != null && Entries == _unfilteredEntries)
                         { this.IsQuerying = false; return; }
                 
-                    totalMatchesCount = numberOfMatches;
+                    totalMatchesCount = _unfilteredEntriesCount;
                 }
                 else
                 {
@@ -327,11 +326,11 @@ namespace Vortex.UI.ViewModels
             if (_unfilteredEntriesCount == -1)
                 return;
 
-            var _filterCancellationTokenSourceCopy = _filterCancellationTokenSource;
+            var previousTokenSource = _filterCancellationTokenSource;
             _filterCancellationTokenSource = new CancellationTokenSource();
             var token = _filterCancellationTokenSource.Token;
-            _filterCancellationTokenSourceCopy?.Cancel();
-            _filterCancellationTokenSourceCopy?.Dispose();
+            previousTokenSource?.Cancel();
+            previousTokenSource?.Dispose();
 
             bool isCompleted = false;
             
@@ -392,14 +391,14 @@ namespace Vortex.UI.ViewModels
             {
                 IList<T> page = await Task.Run(() => GetPage(offset, limit), token);
                 if (token.IsCancellationRequested) return;
-                var tmp = new System.Collections.ObjectModel.ObservableCollection<T>(page);
-                Entries = tmp; // Use the faster WPF list immediately
+                var pageEntries = new System.Collections.ObjectModel.ObservableCollection<T>(page);
+                Entries = pageEntries; // Use the faster WPF list immediately
                 // Only an unfiltered, unsorted first page is cached, because ClearFilters restores
                 // exactly this page together with its count.
                 if (_currentPage == 1)
                 {
                     _unfilteredEntriesCount = TotalEntriesCount;
-                    _unfilteredEntries = tmp;
+                    _unfilteredEntries = pageEntries;
                 }
             }
             else
