@@ -10,13 +10,13 @@ namespace Vortex.UI.Converters
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // Null or any non-bool value counts as false.
-            var flag = value is bool b && b;
+            var visible = value is bool b && b;
             // The "Inverted" parameter, matched case-insensitively, flips the result, so a null
             // value then shows as Visible.
             if (parameter?.ToString()?.Equals("Inverted", StringComparison.OrdinalIgnoreCase) == true)
-                flag = !flag;
+                visible = !visible;
             // Collapsed rather than Hidden, so a hidden control gives up its layout space.
-            return flag ? Visibility.Visible : Visibility.Collapsed;
+            return visible ? Visibility.Visible : Visibility.Collapsed;
         }
 
         /// <summary>
