@@ -35,7 +35,7 @@ namespace VortexMFT.Tests
         {
             var e = new USNEntry
             {
-                UpdateSequenceNumber = usn, FileReferenceNumber = frn, EntryNumber = frn, Name = name,
+                UpdateSequenceNumber = usn, FileReferenceNumber = frn, EntryNumber = frn, Name = name, DriveLetter = folder.Substring(0, 2),
                 Ext = name.Substring(name.LastIndexOf('.') + 1), FullPath = folder + "\\" + name, UpdateTimestamp = T
             };
             reasons(e);
@@ -76,13 +76,16 @@ namespace VortexMFT.Tests
                 ExtractedMacAddress = n == 54 ? "AA:AA:AA:AA:AA:AA" : "00:11:22:33:44:55",
                 ExtractedTimestamp = n >= 53 ? T.AddDays(30) : T
             }).ToList());
-            // Deleted in the journal: one file under the drive's own MAC, one under a foreign MAC.
+            // Deleted in the journal: one file under the drive's own MAC, one under a foreign MAC,
+            // and the foreign MAC's file reference, under the same USN, on another drive.
             db.Handler.InsertUSNEntries(new[] { 50, 54 }.Select(n => Usn(n, n, $"f{n}.txt", @"X:\Users\bob", e => e.IsFileDelete = true)).ToList());
+            db.Handler.InsertUSNEntries(new List<USNEntry> { Usn(54, 54, "f54.txt", @"Y:\Users\bob", e => e.IsFileDelete = true) });
             var found = Scan(db);
             Assert.Contains(("Lateral Movement", "f54.txt"), found);
             Assert.Contains(("ObjectId Timestomping", "f54.txt"), found);
             Assert.Contains(("Ghost Dropper", "f54.txt"), found);
-            // A distant time or a delete under the drive's own MAC is not reported.
+            // A distant time, a delete under the drive's own MAC or one on another drive is not
+            // reported.
             Assert.Equal(3, found.Count(a => a.Type != "MFT Wiping"));
         }
 

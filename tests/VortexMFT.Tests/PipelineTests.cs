@@ -78,6 +78,7 @@ namespace VortexMFT.Tests
             var created = _data.UsnEntries.Single(e => e.Name == "a.txt");
             Assert.Equal("FileCreate|Close", created.UpdateReasons);
             Assert.Equal(@"X:\Users\bob\a.txt", created.FullPath);
+            Assert.Equal("X:", created.DriveLetter);
             Assert.Equal(NtfsImage.UsnTime, created.UpdateTimestamp);
             var deleted = _data.UsnEntries.Single(e => e.Name == "gone.txt");
             Assert.True(deleted.IsFileDelete);

@@ -29,7 +29,7 @@ namespace VortexMFT.Tests
         }
 
         [Fact]
-        public void SecurityAndLogRowsAreKeptPerDrive()
+        public void SecurityLogAndJournalRowsAreKeptPerDrive()
         {
             using var db = new TempDatabase();
             var files = new List<MFTEntry> { TempDatabase.Mft(30, @"X:\", "x.txt"), TempDatabase.Mft(30, @"Y:\", "y1.txt"), TempDatabase.Mft(31, @"Y:\", "y2.txt") };
@@ -47,6 +47,8 @@ namespace VortexMFT.Tests
 
             db.Handler.InsertLogfileEntries(new List<LogfileEntry> { new LogfileEntry { LSN = 4096, DriveLetter = "X:" }, new LogfileEntry { LSN = 4096, DriveLetter = "Y:" } });
             Assert.Equal(2, db.Handler.GetLogfileCount());
+            db.Handler.InsertUSNEntries(new List<USNEntry> { new USNEntry { UpdateSequenceNumber = 4096, DriveLetter = "X:" }, new USNEntry { UpdateSequenceNumber = 4096, DriveLetter = "Y:" } });
+            Assert.Equal(2, db.Handler.GetUsnCount());
         }
     }
 }

@@ -151,6 +151,7 @@ namespace VortexMFT.Models
         public long FileReferenceNumber { get; set; }
         public long ParentFileReferenceNumber { get; set; }
         public uint FileAttributes { get; set; }
+        public string DriveLetter { get; set; }
 
         // Boolean Reasons
         public bool IsDataOverwrite { get; set; }

@@ -428,7 +428,7 @@ namespace VortexMFT.Parsers
 
                     if (majorVersion == 2 || majorVersion == 3)
                     {
-                        var entry = new USNEntry();
+                        var entry = new USNEntry { DriveLetter = driveLetter };
                         // Version 3 holds 128-bit references whose low 64 bits are the NTFS
                         // reference, so each later field sits 8 or 16 bytes further on.
                         int wide = majorVersion == 3 ? 8 : 0;

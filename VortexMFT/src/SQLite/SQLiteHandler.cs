@@ -95,9 +95,9 @@ namespace VortexMFT.SQLite
                           GROUP BY ExtractedMacAddress ORDER BY COUNT(*) DESC LIMIT 1
                       )", "ObjectId Timestomping");
 
-            // Ghost Dropper links object IDs to journal deletes through the file reference number
-            // alone, since the USN table has no drive. Only a MAC other than the drive's baseline
-            // counts, as in Lateral Movement.
+            // Ghost Dropper links object IDs to journal deletes of the same file reference number
+            // on the same drive. Only a MAC other than the drive's baseline counts, as in Lateral
+            // Movement.
             RunBlock(@"
                     INSERT INTO Anomalies
                         (SourceTable, EntryNumber, DriveLetter, TimeStamp, TimeStampType,
@@ -110,7 +110,7 @@ namespace VortexMFT.SQLite
                         'MAC=' || O.ExtractedMacAddress,
                         'High', 3
                     FROM ObjectIdIndex O
-                    JOIN USN U ON O.TargetFileReferenceNumber = U.FileReferenceNumber
+                    JOIN USN U ON O.TargetFileReferenceNumber = U.FileReferenceNumber AND U.DriveLetter = O.DriveLetter
                     WHERE O.IsV1Uuid = 1 AND U.IsFileDelete = 1
                       AND O.ExtractedMacAddress NOT IN (
                           SELECT ExtractedMacAddress FROM ObjectIdIndex
@@ -887,9 +887,9 @@ namespace VortexMFT.SQLite
                      IsRenameOldName, IsRenameNewName, IsIndexableChange, IsBasicInfoChange,
                      IsHardLinkChange, IsCompressionChange, IsEncryptionChange,
                      IsObjectIdChange, IsReparsePointChange, IsStreamChange, IsClose,
-                     UpdateTimestamp_Epoch)
+                     UpdateTimestamp_Epoch, DriveLetter)
                     VALUES 
-                    (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)";
+                    (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)";
 
                 sqlite3_stmt stmt;
                 if (raw.sqlite3_prepare_v2(connection.Handle, query, out stmt) == raw.SQLITE_OK)
@@ -933,6 +933,7 @@ namespace VortexMFT.SQLite
                         BindInt(stmt, 35, entry.IsStreamChange ? 1 : 0);
                         BindInt(stmt, 36, entry.IsClose ? 1 : 0);
                         BindEpoch(stmt, 37, entry.UpdateTimestamp);
+                        BindText(stmt, 38, entry.DriveLetter);
                         
                         raw.sqlite3_step(stmt);
                         raw.sqlite3_reset(stmt);
@@ -2397,6 +2398,7 @@ namespace VortexMFT.SQLite
                         IsReparsePointChange INTEGER,
                         IsStreamChange INTEGER,
                         IsClose INTEGER,
+                        DriveLetter TEXT,
                         PrimaryAction TEXT GENERATED ALWAYS AS (
                             CASE
                                 WHEN IsFileCreate = 1 THEN 'FileCreate'
@@ -2413,7 +2415,7 @@ namespace VortexMFT.SQLite
                                 ELSE 'Other'
                             END
                         ) VIRTUAL,
-                        PRIMARY KEY (UpdateSequenceNumber)
+                        PRIMARY KEY (UpdateSequenceNumber, DriveLetter)
                     )";
                 ExecuteWithLog(qUsn);
 
